@@ -1,0 +1,73 @@
+using System;
+using System.Threading;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace MailClient
+{
+	/// <summary> Helper class for creating new Forms in their own threads. </summary>
+	class FormStarter
+	{
+		/// <summary>  Creates a new Thread that returns a new instance of a Form class. </summary>
+		public FormStarter(Type t, object[] p)
+		{
+			type = t;
+			parameters = p;
+			Thread thread = new Thread( new ThreadStart(Run));
+			// Windows Forms needs a single-threaded apartment for the form's thread.
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+		}
+		
+		/// <summary> Creates the form and runs its message loop. </summary>
+		private void Run()
+		{
+			// Determine parameter types
+			Type[] paramTypes = new Type[parameters.Length];
+			int i;
+			for(i=0; i<parameters.Length; i++)
+			{
+				// A null parameter would throw here; constructor matching uses exact runtime
+				// types.
+				paramTypes[i] = parameters[i].GetType();
+			}
+			// Get the constructor based upon the parameter types and create an instance
+			ConstructorInfo ctor = (ConstructorInfo)type.GetConstructor(paramTypes);
+			form = (Form)ctor.Invoke(parameters);
+			// Add this form onto the list of all forms
+			Base.forms.Add(form);
+			// Starts a message loop processing for the current thread.
+			Application.Run(form);
+			// Remove the form when it is disposed of.
+			Base.forms.Remove(form);
+		}
+		
+		/// <summary> Creates a new form object on a different thread. </summary>
+		public static Form CreateForm(string formClass)
+		{
+			return CreateForm(formClass, new object[]{});
+		}
+		
+		/// <summary> Creates a new form object on a different thread. </summary>
+		public static Form CreateForm(string formClass, object[] parameters)
+		{
+			Type type = Type.GetType(formClass);
+			FormStarter formStarter = new FormStarter(type, parameters);
+			// Polls until the new thread has built the form. If Type.GetType or the constructor
+			// fails, that thread dies and this loop never ends.
+			while(formStarter.form == null)
+				Thread.Sleep(100);
+			return formStarter.form;
+		}
+		
+		/// <summary> The class type of the form we are to instantiate. </summary>
+		private Type type;
+		
+		/// <summary> The form object of the form we are to instantiate. </summary>
+		private Form form;
+		
+		/// <summary> Any parameters for the constructor of the form object. </summary>
+		private object[] parameters;
+		
+	}
+}

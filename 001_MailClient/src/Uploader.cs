@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using AccountManager;
+
+namespace MailClient
+{
+	/// <summary> Class that uploads email messages in separate threads. </summary>
+	public class Uploader : Communicator
+	{
+		/// <summary> Creates a new Uploader object.</summary>
+		public Uploader(string filePath, bool sendQueued)
+		{
+			this.filePath = filePath;
+			this.sendQueued=sendQueued;
+		}
+		
+		/// <summary> The main body of an uploader thread. </summary>
+		public void Run()
+		{
+			// The string name of the status window class
+			string statusWindowClass = "MailClient.StatusWindow";
+			// The status window runs on its own STA thread with its own message loop, so messages
+			// go there while this thread works.
+			StatusWindow statusWindow = (StatusWindow)FormStarter.CreateForm(statusWindowClass, new object[]{this});
+			try{
+				if(sendQueued)
+				{
+					SendQueued(statusWindow);
+				}
+				else
+				{
+					Header header = new Header(filePath);
+					string server = header.GetFieldValue("X-DMServer");
+					string from = header.GetFieldValue("X-DMOriginalFrom");
+					string to = header.GetFieldValue("X-DMOriginalTo");
+					int accountIndex = int.Parse(header.GetFieldValue("X-DMAccountIndex"));
+					Account account = Base.accountManager.GetAccountAt(accountIndex);
+					SendFile(filePath, server, from, to, statusWindow,
+					         account.username, account.password);
+					statusWindow.Message("Done.\r\n");
+				}
+			}
+			catch(Exception e)
+			{
+				// After a stop, the exception comes from the closed connection and is expected, so
+				// it is not shown.
+				if(!stopRequested)
+					statusWindow.Message(e.ToString());
+			}
+			if(stopRequested)
+			{
+				statusWindow.Message("Communication stopped.");
+			}
+			// Set last so Stop reports true only after all status messages have been written.
+			stopped = true;
+		}
+
+		/// <summary> Function that sends queued mail.</summary>
+		private void SendQueued(StatusWindow statusWindow)
+		{
+			int currentFileNo = 1;
+			int numberOfFiles = Base.mailDirManager.CountFiles(Base.mailDirPath + "\\outbox");
+			if(numberOfFiles==0)
+			{
+				statusWindow.Message("No messages.");
+				return;
+			}
+			
+			string queuedFilePath;
+			// The count is taken once; files are found by number, with gaps skipped, so numbering
+			// need not be contiguous.
+			for(int i=0; i<numberOfFiles; i++)
+			{
+				queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
+				// If a file is removed after counting, this loop never ends.
+				while(!File.Exists(queuedFilePath))
+				{
+					currentFileNo++;
+					queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
+				}
+				Header header = new Header(queuedFilePath);
+				string server = header.GetFieldValue("X-DMServer");
+				string from = header.GetFieldValue("X-DMOriginalFrom");
+				string to = header.GetFieldValue("X-DMOriginalTo");
+				int accountIndex = int.Parse(header.GetFieldValue("X-DMAccountIndex"));
+				Account account = Base.accountManager.GetAccountAt(accountIndex);
+				
+				if(SendFile(queuedFilePath, server, from, to, statusWindow,
+				            account.username, account.password))
+				{
+					// Only files that were sent are removed, so failed ones stay queued for the
+					// next run.
+					Base.mailDirManager.DeleteFile(queuedFilePath);
+				}
+				if(stopRequested)
+					break;
+			}
+			statusWindow.Message("Done.");
+		}
+
+		/// <summary> Uploads a file via smtp. </summary>
+		public bool SendFile(string filePath, string server, string from, string to, CommunicationStatusListener messageListener,
+		                     string username, string password)
+		{
+			communication = new Smtp(messageListener);
+			string toAddress = Email.GetEmailAddresses(to);
+			string fromAddress = Email.GetEmailAddresses(from);
+			string sentItemsPath = Base.mailDirPath + "\\" + "sent items";
+			
+			// The X-DM routing headers are read before this point, because this strips them from
+			// the file on disk.
+			Email.StripSingleLineField(filePath, "X-DM", true);
+			if(communication.SendFile(filePath, server, fromAddress, toAddress.Split(','), username, password))
+			{
+				if(Base.config.saveSentItems)
+				{
+					Base.mailDirManager.AddFile(sentItemsPath, filePath);
+				}
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary> Path to email file to send. </summary>
+		private string filePath = "";
+		
+		/// <summary> True is queued files are to be sent. </summary>
+		private bool sendQueued;
+	}
+}
