@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Text.RegularExpressions;
-using Encoder;
-using AccountManager;
 
 namespace MailClient
 {

@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
 using System.Drawing;
-using Encoder;
 
 namespace MailClient
 {

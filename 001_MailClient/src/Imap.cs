@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Collections;
-using AccountManager;
 
 namespace MailClient
 {

@@ -120,7 +120,7 @@ namespace MailClient {
 			else {
 				// The index is read after the copy, so it is the new file's number when the
 				// numbers have no gaps.
-				int fileIndex = Base.mailDirManager.HighestIndexInFolder (
+				int fileIndex = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder (
 				                    ReceiveMailWindow.currentFolderPath);
 				ListViewItem newLvi = CreateListViewItem (filePath, fileIndex);
 				listView.Items.Add (newLvi);
@@ -139,7 +139,7 @@ namespace MailClient {
 				InvalidateFolder (folderPath);
 				string destFilePath = folderPath + Path.DirectorySeparatorChar +
 				                      "mm" +
-				                      (Base.mailDirManager.HighestIndexInFolder (folderPath) + 1)+
+				                      (((MailDirManager)Base.mailDirManager).HighestIndexInFolder (folderPath) + 1)+
 				                      ".eml";
 				File.Copy (filePath, destFilePath, false);
 				if (folderPath == ReceiveMailWindow.currentFolderPath) {

@@ -39,7 +39,7 @@ namespace MailClient
         {
 			if (messageFilePath != null)
 			{
-				Image image = Image.FromFile(messageFilePath);
+				Image image = Image.FromFile(messageFilePath.Replace('\\', Path.DirectorySeparatorChar));
 				pictureBox.Image = image;
 			}
 			else

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using AccountManager;
+using Account = MailClient.AccountManager.Account;
 
 namespace MailClient
 {
@@ -91,7 +91,7 @@ namespace MailClient
 				{
 					// Only files that were sent are removed, so failed ones stay queued for the
 					// next run.
-					Base.mailDirManager.DeleteFile(queuedFilePath);
+					((MailDirManager)Base.mailDirManager).DeleteFile(queuedFilePath);
 				}
 				if(stopRequested)
 					break;

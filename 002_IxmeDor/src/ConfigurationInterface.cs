@@ -1,4 +1,5 @@
 using IxmeDor;
+using Accounts = MailClient.AccountManager;
 using System;
 
 
