@@ -1,0 +1,113 @@
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MailClient.Tests
+{
+	/// <summary> Receiving from Dovecot on loopback, as the main window's File menu starts it. </summary>
+	public class ReceiveTests
+	{
+		static ReceiveMailWindow StartWithMail(bool imap, bool deleteMailFromServer, string password)
+		{
+			Program.Start();
+			Server.Clear("alice");
+			Server.Drop("alice", Program.Plain("carol@example.test", "First", "Line one of the first."));
+			Server.Drop("alice", Program.Plain("dave@example.test", "Second", "Line one of the second.\n" + new string('\n', 40) + "Line forty-two."));
+			Program.UseAccount(imap, deleteMailFromServer, password);
+			return new ReceiveMailWindow();
+		}
+
+		static string CheckMail()
+		{
+			new Downloader(0, true, false).Run();
+			string status = Program.StatusText();
+			Program.CloseForms();
+			return status;
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void CheckMailBringsTheMessagesIntoTheInboxUnreadAndDeletesThemOnTheServer(bool imap)
+		{
+			ReceiveMailWindow window = StartWithMail(imap, true, "secret");
+			Assert.Contains("New messages: 2", CheckMail());
+
+			string inbox = Program.Folder("inbox");
+			Assert.Equal(2, Base.mailDirManager.CountFiles(inbox));
+			Assert.StartsWith("X-DMRead: FALSE", File.ReadAllText(inbox + "/mm1.eml"));
+			Assert.Contains("Line forty-two.", File.ReadAllText(inbox + "/mm1.eml") + File.ReadAllText(inbox + "/mm2.eml"));
+			Assert.Equal(2, Program.Get<ListView>(window, "messageList").Items.Count);
+			Assert.Empty(Server.Messages("alice"));
+		}
+
+		[Fact]
+		public void WithoutTheDeleteFlagTheMessagesStayOnTheServer()
+		{
+			StartWithMail(false, false, "secret");
+			Assert.Contains("New messages: 2", CheckMail());
+			Assert.Equal(2, Server.Messages("alice").Length);
+		}
+
+		[Fact]
+		public void AWrongPasswordShowsTheServersErrorAndBringsNothing()
+		{
+			StartWithMail(false, true, "wrong");
+			string status = CheckMail();
+			Assert.Contains("-ERR", status);
+			Assert.Contains("Errors: 1", status);
+			Assert.Equal(0, Base.mailDirManager.CountFiles(Program.Folder("inbox")));
+		}
+
+		[Fact]
+		public void ARuleMovesAMatchingNewMessageIntoItsFolder()
+		{
+			StartWithMail(false, true, "secret");
+			Base.mailDirManager.AddFolder(Program.Folder("work"));
+			File.WriteAllText(Base.basePath + "/rules.txt", "Subject\tSec\tMoveFileToFolder\twork\r\n");
+			CheckMail();
+			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("inbox")));
+			Assert.Contains("Second", File.ReadAllText(Program.Folder("work") + "/mm1.eml"));
+		}
+
+		[Fact]
+		public void HeadersOnlyThenDownloadOneAndDeleteAnotherOnTheServer()
+		{
+			ReceiveMailWindow window = StartWithMail(false, true, "secret");
+			window.Show();
+			Program.Call(window, "GetHeadersClick");
+			Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 2")));
+			Program.CloseForms();
+			Assert.Equal(Base.tempDirPath, ReceiveMailWindow.currentFolderPath);
+			Assert.DoesNotContain("Line forty-two.", File.ReadAllText(Base.tempDirPath + "/mm1.eml") + File.ReadAllText(Base.tempDirPath + "/mm2.eml"));
+			Assert.Equal(2, Server.Messages("alice").Length);
+
+			ListView list = Program.Get<ListView>(window, "messageList");
+			list.Items[0].Selected = true;
+			new ServerOperation(0, ServerOperation.DOWNLOAD_OPERATION, list.SelectedIndices).Run();
+			string first = list.Items[0].SubItems[2].Text;
+			Assert.Contains("Subject: " + first, File.ReadAllText(Program.Folder("inbox") + "/mm1.eml"));
+
+			list.Items[0].Selected = false;
+			list.Items[1].Selected = true;
+			new ServerOperation(0, ServerOperation.DELETE_OPERATION, list.SelectedIndices).Run();
+			Assert.Single(Server.Messages("alice"));
+			Assert.Contains("Subject: " + first, File.ReadAllText(Server.Messages("alice")[0]));
+			window.Close();
+		}
+
+		[Fact]
+		public void TheTrayScanSwitchesToTheNewMailIconWhileMailWaits()
+		{
+			StartWithMail(false, false, "secret");
+			NotifyIcon notifyIcon = new NotifyIcon();
+			notifyIcon.Icon = Base.icon;
+			ServerOperation scan = new ServerOperation(ServerOperation.SCAN_OPERATION, notifyIcon);
+			new Thread(scan.Run).Start();
+			Assert.True(Program.WaitFor(() => notifyIcon.Icon != Base.icon));
+			scan.StopCommunicator();
+			notifyIcon.Dispose();
+		}
+	}
+}
