@@ -77,13 +77,13 @@ namespace MailClient.Tests
 			ReceiveMailWindow window = StartWithMail(false, true, "secret");
 			window.Show();
 			Program.Call(window, "GetHeadersClick");
-			Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 2")));
+			ListView list = Program.Get<ListView>(window, "messageList");
+			Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 2") && list.Items.Count == 2));
 			Program.CloseForms();
 			Assert.Equal(Base.tempDirPath, ReceiveMailWindow.currentFolderPath);
 			Assert.DoesNotContain("Line forty-two.", File.ReadAllText(Base.tempDirPath + "/mm1.eml") + File.ReadAllText(Base.tempDirPath + "/mm2.eml"));
 			Assert.Equal(2, Server.Messages("alice").Length);
 
-			ListView list = Program.Get<ListView>(window, "messageList");
 			list.Items[0].Selected = true;
 			new ServerOperation(0, ServerOperation.DOWNLOAD_OPERATION, list.SelectedIndices).Run();
 			string first = list.Items[0].SubItems[2].Text;

@@ -249,31 +249,32 @@ namespace MailClient
 					string hexCodeBuffer = "";
 					for (int i = 0; i < line.Length; i++)
 					{
+						// A whole hex code is written out before the next character, which may
+						// start another code
+						if (hexCodeBuffer.Length == 3)
+						{
+							// Convert hex to int
+							string hexByte = GetStringFromHexCode(hexCodeBuffer.Substring(1));
+							if(hexByte.Length > 0)
+							{
+								decodedQuotedPrintableString[byteCounter] = (byte)hexByte[0];
+								byteCounter++;
+							}
+
+							hexCodeBuffer = "";
+						}
 						// Quote character
 						if (line[i] == '=')
 						{
 							hexCodeBuffer = "=";
 						}
-						// Hex Code (first hex character)
-						else if (hexCodeBuffer.Length > 0 && hexCodeBuffer.Length < 3)
+						// Hex Code (first and second hex character)
+						else if (hexCodeBuffer.Length > 0)
 						{
 							hexCodeBuffer += line[i];
 						}
 						else
 						{
-							// Hex Code (second hex character)
-							if (hexCodeBuffer.Length > 0)
-							{
-								// Convert hex to int
-								string hexByte = GetStringFromHexCode(hexCodeBuffer.Substring(1));
-								if(hexByte.Length > 0)
-								{
-									decodedQuotedPrintableString[byteCounter] = (byte)hexByte[0];
-									byteCounter++;
-								}
-
-								hexCodeBuffer = "";
-							}
 							decodedQuotedPrintableString[byteCounter] += (byte)line[i];
 							byteCounter++;
 						}

@@ -62,7 +62,7 @@ namespace MailClient {
 		/// <summary>
 		/// Splits the stored message at lines starting with "--" plus the boundary; each stretch
 		/// between two such lines becomes a temp file and then a new Email part. Blank lines are
-		/// skipped, so they never reach a part's file.
+		/// kept, so the one that ends a part's header still parts it from the part's body.
 		/// </summary>
 		public void Parse( string filePath ) {
 			
@@ -77,9 +77,6 @@ namespace MailClient {
 				string tmpFilePath = "";
 				
 				while( ( line = streamReader.ReadLine() ) != null ) {
-					if ( line.Length == 0 ) {
-						continue;
-					}
 					if ( line.StartsWith( BOUNDARY_PREFIX + boundary ) ) {
 						if ( streamWriter != null ) {
 							streamWriter.Close();

@@ -76,7 +76,7 @@ namespace MailClient
 			if(useAuth)
 			{
 				Regex replyEnd = new Regex("^\\d+ ");
-				string reply = SendToServer("EHLO\r\n", replyEnd, standardError);
+				string reply = SendToServer("EHLO " + uid + CRLF, replyEnd, standardError);
 				if(reply.Contains("PLAIN"))
 				{
 					ASCIIEncoding encoding = new ASCIIEncoding();

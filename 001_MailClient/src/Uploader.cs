@@ -93,6 +93,8 @@ namespace MailClient
 					// next run.
 					((MailDirManager)Base.mailDirManager).DeleteFile(queuedFilePath);
 				}
+				// The next file is looked for above this one, so a file that stays is tried once.
+				currentFileNo++;
 				if(stopRequested)
 					break;
 			}
