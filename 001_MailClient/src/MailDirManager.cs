@@ -298,9 +298,9 @@ namespace MailClient {
 				ListViewItemData lvid = (ListViewItemData)listViewItem.Tag;
 				string filePath = lvid.filePath;
 				if (lvid.isMarked) {
-					// A true result from the strip is treated as failure, and the flag is left
-					// unchanged.
-					if (Email.StripSingleLineField (filePath, "X-DMMark", false)) {
+					// A false result from the strip means no mark field was found, and the flag is
+					// left unchanged.
+					if (!Email.StripSingleLineField (filePath, "X-DMMark", false)) {
 						throw new MailDirException ("Could not change mark state!");
 					} else {
 						listViewItem.ForeColor = SystemColors.WindowText;
