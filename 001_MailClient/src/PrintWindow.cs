@@ -32,13 +32,14 @@ namespace MailClient
 			pageSetupDialog.PageSettings.PaperSize = GetA4PaperSize();
 		}
 		/// <summary>
-		/// Returns null when the default printer lists no A4 size.
+		/// Returns null when the default printer lists no A4 size. A size is taken as A4 by its
+		/// kind or by its name, since Mono lists the printer's A4 as a custom kind.
 		/// </summary>
 		public static PaperSize GetA4PaperSize() {
 			PrinterSettings printerSettings = new PrinterSettings();
 			
 			foreach ( PaperSize paperSize in printerSettings.PaperSizes ) {
-				if ( paperSize.Kind == PaperKind.A4 ) {
+				if ( paperSize.Kind == PaperKind.A4 || paperSize.PaperName == "A4" ) {
 					return paperSize;
 				}
 			}
@@ -218,6 +219,11 @@ namespace MailClient
 		private void PrintDocumentPrintPage( object sender, PrintPageEventArgs e) {
 			if ( !e.Cancel ) {
 				Graphics graphics = e.Graphics;
+				// The layout is in hundredths of an inch, as the page settings are; Mono's printer
+				// graphics takes each unit as a point, so it is scaled to match.
+				if ( Type.GetType( "Mono.Runtime" ) != null ) {
+					graphics.ScaleTransform( 0.72f, 0.72f );
+				}
 				this.PrintPage ( graphics );
 				// A stored position of 0 means the text is finished. A page that stopped at index
 				// 0 would also end the job.
