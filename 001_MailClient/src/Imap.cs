@@ -44,11 +44,13 @@ namespace MailClient
 			{	
 				// Get second from last one.
 				string[] words = line.Split('"');
-				// A LIST line ends with the quoted name, so the next-to-last piece after splitting
-				// on quotes is the name; lines with no quotes are skipped.
+				// A LIST line ends with the name: a quoted name is the next-to-last piece after
+				// splitting on quotes, a name without quotes the last; lines with no quotes are
+				// skipped.
 				if(words.Length>1)
 				{
-					names.Add(words[words.Length-2]);
+					string lastWord = words[words.Length-1].Trim();
+					names.Add(lastWord.Length > 0 ? lastWord : words[words.Length-2]);
 				}
 			}
 			return (string[])names.ToArray(typeof(string));

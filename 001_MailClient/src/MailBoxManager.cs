@@ -101,12 +101,13 @@ namespace MailClient
 		public void DeleteItem(string folderPath, string fileIdentifier)
 		{
 			string mailBoxPath = GetMailBoxFilePath(folderPath);
+			string tempFilePath = Base.GetTempFilePath();
 			StreamReader reader = null;
 			StreamWriter writer = null;
 			try
 			{
 				reader = new StreamReader(mailBoxPath);
-				writer = new StreamWriter(Base.GetTempFilePath());
+				writer = new StreamWriter(tempFilePath);
 				string line;
 				do
 				{
@@ -119,14 +120,13 @@ namespace MailClient
 				do
 				{
 					line = reader.ReadLine();
-					if(line.StartsWith(FILE_PREFIX))
+					if(line != null && line.StartsWith(FILE_PREFIX))
 					{
 						writer.WriteLine(line);
 					}
-				}while(!line.StartsWith(FILE_PREFIX));
-				while(line != null)
+				}while(line != null && !line.StartsWith(FILE_PREFIX));
+				while((line = reader.ReadLine()) != null)
 				{
-					line = reader.ReadLine();
 					writer.WriteLine(line);
 				}
 			}
@@ -141,7 +141,7 @@ namespace MailClient
 					writer.Close();
 				}
 			}
-	
+			File.Copy(tempFilePath, mailBoxPath, true);
 		}
 
 		public void AddFolder(string folderPath)
