@@ -69,6 +69,21 @@ namespace MailClient.Tests
 			Assert.Equal("Caf\u00e9 at 10.30soft", Program.Get<RichTextBox>(window, "messageText").Text.Trim());
 		}
 
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void AnHtmlPartGoesToTheBrowserWhenTheSettingsAllowIt(bool allowHtml)
+		{
+			Program.Start();
+			Base.config.allowHtml = allowHtml;
+			Program.AddMessage("inbox", Program.Plain("carol@example.test", "News", "<p>News</p>").Replace("text/plain", "text/html"));
+			StartWindow();
+			window.Show();
+			Select(0);
+			Assert.Equal(allowHtml, Program.Get<WebBrowser>(window, "messageBrowser").Visible);
+			window.Close();
+		}
+
 		[Fact]
 		public void DeleteMovesToDeletedItemsAndDeletingThereRemoves()
 		{

@@ -9,7 +9,7 @@ namespace MailClient.Tests
 	/// <summary> Printing the selected message on the CUPS PDF printer (tests/printer.sh). </summary>
 	public class PrintTests
 	{
-		static readonly string Output = System.Environment.GetEnvironmentVariable("HOME") + "/PDF";
+		static readonly string Output = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/PDF";
 
 		static string Run(string program, string arguments)
 		{
