@@ -60,8 +60,7 @@ namespace MailClient.Tests
 			AddEntry(window, list, "Bob", "bob@example.test");
 			list.Items[0].Selected = true;
 			Program.Call(window, "SendToClick");
-			Form compose = (Form)Base.forms[0];
-			Assert.Equal("bob@example.test", (string)compose.Invoke(new Func<string>(() => Program.Get<TextBox>(compose, "toText").Text)));
+			Assert.Equal("bob@example.test", Program.ComposeTo());
 			Program.CloseForms();
 			Program.Call(window, "OKClick");
 

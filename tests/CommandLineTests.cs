@@ -19,8 +19,7 @@ namespace MailClient.Tests
 			Program.Start();
 			ProcessCommandLine("mailto:bob@example.test");
 			new ReceiveMailWindow();
-			Form compose = (Form)Base.forms[0];
-			Assert.Equal("bob@example.test", (string)compose.Invoke(new System.Func<string>(() => Program.Get<TextBox>(compose, "toText").Text)));
+			Assert.Equal("bob@example.test", Program.ComposeTo());
 			Program.CloseForms();
 		}
 

@@ -116,6 +116,13 @@ namespace MailClient.Tests
 			return "";
 		}
 
+		/// <summary> The To line of the compose window that FormStarter opened on its own thread. </summary>
+		public static string ComposeTo()
+		{
+			Form compose = (Form)Base.forms[0];
+			return (string)compose.Invoke(new Func<string>(() => Get<TextBox>(compose, "toText").Text));
+		}
+
 		/// <summary> Closes the windows that FormStarter opened on their own threads. </summary>
 		public static void CloseForms()
 		{

@@ -403,6 +403,14 @@ namespace MailClient
 				Path.DirectorySeparatorChar + MailDirManager.SERIALIZED_FILENAME);
 		}
 
+		/// <summary> Keeps the list of the folder being left in its cache and lists the new folder. </summary>
+		private void ShowFolder(string folderPath)
+		{
+			SerializeCurrentList();
+			currentFolderPath = folderPath;
+			RefreshList();
+		}
+
 		private string[] GetSelectedFilePaths()
 		{
 			string[] filePaths = new string[messageList.SelectedItems.Count];
@@ -424,9 +432,7 @@ namespace MailClient
 		{
 			try
 			{
-				SerializeCurrentList();
-				currentFolderPath = Base.mailDirPath + "\\" + e.Node.FullPath;
-				RefreshList();
+				ShowFolder(Base.mailDirPath + "\\" + e.Node.FullPath);
 			}
 			catch (Exception exc)
 			{
@@ -521,9 +527,7 @@ namespace MailClient
 		{
 			if (accountsBox.SelectedIndex >= 0)
 			{
-				SerializeCurrentList();
-				currentFolderPath = Base.tempDirPath;
-				RefreshList();
+				ShowFolder(Base.tempDirPath);
 				StartThread(new ThreadStart(new Downloader(accountsBox.SelectedIndex, false, true).Run));
 			}
 		}
@@ -668,28 +672,37 @@ namespace MailClient
 			}
 		}
 
+		private void CopySelectedToFolder(bool move)
+		{
+			new CopyFileWindow(GetSelectedFilePaths(), move).ShowDialog();
+			RefreshList();
+		}
+
 		private void CopyToFolderClick(object sender, EventArgs e)
 		{
-			new CopyFileWindow(GetSelectedFilePaths(), false).ShowDialog();
-			RefreshList();
+			CopySelectedToFolder(false);
 		}
 
 		private void MoveToFolderClick(object sender, EventArgs e)
 		{
-			new CopyFileWindow(GetSelectedFilePaths(), true).ShowDialog();
-			RefreshList();
+			CopySelectedToFolder(true);
+		}
+
+		/// <summary> Runs the operation on the server for the selected headers of the temp folder. </summary>
+		private void StartServerOperation(string operation)
+		{
+			StartThread(new ThreadStart(new ServerOperation(accountsBox.SelectedIndex,
+				operation, messageList.SelectedIndices).Run));
 		}
 
 		private void DownloadFromServerClick(object sender, EventArgs e)
 		{
-			StartThread(new ThreadStart(new ServerOperation(accountsBox.SelectedIndex,
-				ServerOperation.DOWNLOAD_OPERATION, messageList.SelectedIndices).Run));
+			StartServerOperation(ServerOperation.DOWNLOAD_OPERATION);
 		}
 
 		private void DeleteFromServerClick(object sender, EventArgs e)
 		{
-			StartThread(new ThreadStart(new ServerOperation(accountsBox.SelectedIndex,
-				ServerOperation.DELETE_OPERATION, messageList.SelectedIndices).Run));
+			StartServerOperation(ServerOperation.DELETE_OPERATION);
 		}
 
 		private void SearchClick(object sender, EventArgs e)
