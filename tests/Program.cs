@@ -133,7 +133,7 @@ namespace MailClient.Tests
 
 		public static bool WaitFor(Func<bool> condition)
 		{
-			for (int i = 0; i < 300 && !condition(); i++) { Application.DoEvents(); Thread.Sleep(100); }
+			for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
 			return condition();
 		}
 

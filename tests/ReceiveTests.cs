@@ -78,7 +78,8 @@ namespace MailClient.Tests
 			window.Show();
 			Program.Call(window, "GetHeadersClick");
 			ListView list = Program.Get<ListView>(window, "messageList");
-			Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 2") && list.Items.Count == 2));
+			// The list is filled through BeginInvoke, so this thread, which owns it, handles its messages.
+			Assert.True(Program.WaitFor(() => { Application.DoEvents(); return Program.StatusText().Contains("New messages: 2") && list.Items.Count == 2; }));
 			Program.CloseForms();
 			Assert.Equal(Base.tempDirPath, ReceiveMailWindow.currentFolderPath);
 			Assert.DoesNotContain("Line forty-two.", File.ReadAllText(Base.tempDirPath + "/mm1.eml") + File.ReadAllText(Base.tempDirPath + "/mm2.eml"));
