@@ -64,6 +64,8 @@ namespace MailClient.Tests
 			ListViewItem attachment = Program.Get<ListView>(window, "attachmentList").Items.Cast<ListViewItem>().Single();
 			Assert.Equal("data.bin", attachment.Text);
 			Assert.Equal(data, File.ReadAllBytes(((Email)attachment.Tag).DecodeToFile()));
+			Program.Call(window, "RefreshList");
+			Assert.Equal("1", list.Items[0].SubItems[4].Text);
 
 			Select(1);
 			Assert.Equal("Caf\u00e9 at 10.30soft", Program.Get<RichTextBox>(window, "messageText").Text.Trim());
@@ -178,7 +180,25 @@ namespace MailClient.Tests
 			Program.Call(window, "FolderTreeAfterSelect", window, new TreeViewEventArgs(trips));
 			Program.Call(window, "DeleteFolderClick");
 			Assert.False(Directory.Exists(Program.Folder("inbox") + "/trips"));
+			Assert.Empty(tree.Nodes.Cast<TreeNode>().First(n => n.Text == "inbox").Nodes);
 			Assert.Equal(2, list.Items.Count);
+		}
+
+		[Fact]
+		public void NewFolderKeepsTheListOnTheShownFolder()
+		{
+			Program.Start();
+			Program.AddMessage("drafts", Program.Plain("carol@example.test", "Draft", "x"));
+			StartWindow();
+			window.Show();
+			TreeView tree = Program.Get<TreeView>(window, "folderTree");
+			tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => n.Text == "drafts");
+			Program.Answer("trips");
+			Program.Call(window, "NewFolderClick");
+			Assert.True(Directory.Exists(Program.Folder("drafts") + "/trips"));
+			Assert.Equal(Program.Folder("drafts"), ReceiveMailWindow.currentFolderPath);
+			Assert.Equal("Draft", list.Items.Cast<ListViewItem>().Single().SubItems[2].Text);
+			window.Close();
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,6 +130,21 @@ namespace MailClient.Tests
 			foreach (Form form in Base.forms.ToArray())
 				form.Invoke(new MethodInvoker(form.Close));
 			for (int i = 0; i < 100 && Base.forms.Count > 0; i++) Thread.Sleep(100);
+		}
+
+		/// <summary> Types the text into the next InputBox that this thread shows, and presses OK. </summary>
+		public static void Answer(string text)
+		{
+			EventHandler idle = null;
+			idle = delegate
+			{
+				Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is InputBox);
+				if (box == null) return;
+				Application.Idle -= idle;
+				Get<TextBox>(box, "text").Text = text;
+				Call(box, "OkClick");
+			};
+			Application.Idle += idle;
 		}
 
 		public static bool WaitFor(Func<bool> condition)

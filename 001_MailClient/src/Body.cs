@@ -15,6 +15,7 @@ namespace MailClient
 			try
 			{
 				outputStream = new StreamWriter(contentsFilePath);
+				outputStream.NewLine = Base.CRLF;
 				inputStream = new StreamReader(filePath);
 				string line;
 				bool inBodyArea=false;
@@ -29,7 +30,7 @@ namespace MailClient
 					}
 					if(inBodyArea)
 					{
-						// WriteLine uses the platform line ending, so lone LF endings become CRLF.
+						// WriteLine ends each line with CRLF, so lone LF endings become CRLF.
 						outputStream.WriteLine(line);
 					}
 				}
@@ -64,6 +65,7 @@ namespace MailClient
 			try
 			{
 				outputStream = new StreamWriter(outputFile);
+				outputStream.NewLine = Base.CRLF;
 				inputStream = new StreamReader(contentsFilePath);
 				string line;
 				while((line = inputStream.ReadLine())!=null)

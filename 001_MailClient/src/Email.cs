@@ -326,6 +326,7 @@ namespace MailClient
 			{
 				reader = new StreamReader(filePath);
 				writer = new StreamWriter(tempFilePath);
+				writer.NewLine = CRLF;
 				writer.WriteLine(text);
 				string line;
 				while((line = reader.ReadLine()) != null)
@@ -360,6 +361,7 @@ namespace MailClient
 			{
 				reader = new StreamReader(filePath);
 				writer = new StreamWriter(tempFilePath);
+				writer.NewLine = CRLF;
 				while((line = reader.ReadLine()) != null)
 				{
 					if(line.StartsWith(fieldPrefix))

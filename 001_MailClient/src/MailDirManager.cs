@@ -152,7 +152,8 @@ namespace MailClient {
 		private ListViewItem GetItemFromPath (string filePath) {
 			foreach (ListViewItem lvi in listView.Items) {
 				ListViewItemData lvid = (ListViewItemData) (lvi.Tag);
-				if (lvid.filePath == filePath)
+				// Paths that name one file with either separator find the same row.
+				if (lvid.filePath.Replace ('\\', Path.DirectorySeparatorChar) == filePath.Replace ('\\', Path.DirectorySeparatorChar))
 					return lvi;
 			}
 			return null;
@@ -274,7 +275,7 @@ namespace MailClient {
 
 		public void DeleteFolder (string folderPath, TreeNode treeNode) {
 			Directory.Delete (folderPath);
-			treeView.Nodes.Remove (treeNode);
+			treeNode.Remove ();
 		}
 
 		public void SetAsRead (ListViewItem listViewItem) {

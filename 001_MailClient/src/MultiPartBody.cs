@@ -91,6 +91,7 @@ namespace MailClient {
 						if ( !line.EndsWith( BOUNDARY_SUFFIX ) ){
 							tmpFilePath = Base.GetTempFilePath();
 							streamWriter = new StreamWriter ( tmpFilePath );
+							streamWriter.NewLine = Base.CRLF;
 						}
 					} 
 					else {

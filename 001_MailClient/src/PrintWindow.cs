@@ -207,6 +207,11 @@ namespace MailClient
 					}
 				}
 			}
+			// A word still held at the end, as before the last '\r' that Mono's LoadFile leaves, is
+			// drawn too.
+			if ( currentWord.Length > 0 ) {
+				DrawWord ( g, richTextBox.SelectionFont, richTextBox.SelectionColor, currentWord );
+			}
 			richTextBoxPosition = 0;
 		}
 		public DialogResult ShowPrintDialog() {

@@ -411,6 +411,17 @@ namespace MailClient
 			RefreshList();
 		}
 
+		/// <summary>
+		/// Rebuilds the tree while the list keeps its folder: under Mono, clearing the tree selects
+		/// the other nodes one by one.
+		/// </summary>
+		private void RebuildTree()
+		{
+			folderTree.AfterSelect -= new TreeViewEventHandler(FolderTreeAfterSelect);
+			CreateTree(folderTree);
+			folderTree.AfterSelect += new TreeViewEventHandler(FolderTreeAfterSelect);
+		}
+
 		private string[] GetSelectedFilePaths()
 		{
 			string[] filePaths = new string[messageList.SelectedItems.Count];
@@ -708,7 +719,7 @@ namespace MailClient
 		private void SearchClick(object sender, EventArgs e)
 		{
 			new SearchWindow(this).ShowDialog();
-			CreateTree(folderTree);
+			RebuildTree();
 		}
 		#endregion
 
@@ -719,7 +730,7 @@ namespace MailClient
 			if (name != null && name.Length > 0)
 			{
 				Base.mailDirManager.AddFolder(currentFolderPath + "\\" + name);
-				CreateTree(folderTree);
+				RebuildTree();
 			}
 		}
 
