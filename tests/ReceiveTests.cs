@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -61,14 +62,17 @@ namespace MailClient.Tests
 		}
 
 		[Fact]
-		public void ARuleMovesAMatchingNewMessageIntoItsFolder()
+		public void ARuleMovesAMatchingNewMessageIntoItsFolderAndTheNextRulesGoOnWithTheOthers()
 		{
-			StartWithMail(false, true, "secret");
+			ReceiveMailWindow window = StartWithMail(false, true, "secret");
 			Base.mailDirManager.AddFolder(Program.Folder("work"));
-			File.WriteAllText(Base.basePath + "/rules.txt", "Subject\tSec\tMoveFileToFolder\twork\r\n");
-			CheckMail();
+			Base.mailDirManager.AddFolder(Program.Folder("copies"));
+			File.WriteAllText(Base.basePath + "/rules.txt", "Subject\tFirst\tMoveFileToFolder\twork\r\nFrom\texample\tCopyFileToFolder\tcopies\r\n");
+			Assert.DoesNotContain("Exception", CheckMail());
 			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("inbox")));
-			Assert.Contains("Second", File.ReadAllText(Program.Folder("work") + "/mm1.eml"));
+			Assert.Contains("First", File.ReadAllText(Program.Folder("work") + "/mm1.eml"));
+			Assert.Contains("Second", File.ReadAllText(Program.Folder("copies") + "/mm1.eml"));
+			Assert.Equal("Second", Program.Get<ListView>(window, "messageList").Items.Cast<ListViewItem>().Single().SubItems[2].Text);
 		}
 
 		[Fact]

@@ -16,12 +16,12 @@ namespace MailClient.Tests
 			return window;
 		}
 
-		static void Start()
+		static ReceiveMailWindow Start()
 		{
 			Program.Start();
 			Server.Clear("bob");
 			Program.UseAccount(false, false, "secret");
-			new ReceiveMailWindow();
+			return new ReceiveMailWindow();
 		}
 
 		static Email WaitForBobsMail(int count)
@@ -100,6 +100,28 @@ namespace MailClient.Tests
 			Assert.Equal(2, Server.Messages("bob").Length);
 			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("outbox")));
 			Assert.Contains("Subject: Stuck", File.ReadAllText(Program.Folder("outbox") + "/mm1.eml"));
+		}
+
+		[Fact]
+		public void AQueuedMessageThatFailedIsSentOnceTheAccountIsRightAndTheSentRowsLeaveTheOutboxList()
+		{
+			ReceiveMailWindow main = Start();
+			Program.Call(main, "ShowFolder", Program.Folder("outbox"));
+			ListView outbox = Program.Get<ListView>(main, "messageList");
+			Program.UseAccount(false, false, "wrong");
+			foreach (string subject in new[] { "Queued one", "Queued two" })
+				Program.Call(Compose("bob@example.test", subject, "x"), "SendLaterClick");
+			new Uploader(null, true).Run();
+			Assert.Contains("authentication failed", Program.StatusText());
+			Program.CloseForms();
+			Assert.Equal(2, outbox.Items.Count);
+
+			Program.UseAccount(false, false, "secret");
+			new Uploader(null, true).Run();
+			Program.CloseForms();
+			Assert.True(Program.WaitFor(() => Server.Messages("bob").Length == 2));
+			Assert.Equal(0, Base.mailDirManager.CountFiles(Program.Folder("outbox")));
+			Assert.Empty(outbox.Items);
 		}
 
 		[Fact]

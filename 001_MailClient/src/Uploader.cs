@@ -110,14 +110,16 @@ namespace MailClient
 			string fromAddress = Email.GetEmailAddresses(from);
 			string sentItemsPath = Base.mailDirPath + "\\" + "sent items";
 			
-			// The X-DM routing headers are read before this point, because this strips them from
-			// the file on disk.
-			Email.StripSingleLineField(filePath, "X-DM", true);
-			if(communication.SendFile(filePath, server, fromAddress, toAddress.Split(','), username, password))
+			// The X-DM routing headers are stripped from a copy, so a queued file that fails keeps
+			// them for the next run.
+			string sendFilePath = Base.GetTempFilePath();
+			File.Copy(filePath, sendFilePath);
+			Email.StripSingleLineField(sendFilePath, "X-DM", true);
+			if(communication.SendFile(sendFilePath, server, fromAddress, toAddress.Split(','), username, password))
 			{
 				if(Base.config.saveSentItems)
 				{
-					Base.mailDirManager.AddFile(sentItemsPath, filePath);
+					Base.mailDirManager.AddFile(sentItemsPath, sendFilePath);
 				}
 				return true;
 			}

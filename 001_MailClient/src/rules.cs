@@ -121,8 +121,9 @@ namespace MailClient
 			{
 				string folderPath = Base.mailDirPath + "\\" + folderName;
 				Base.mailDirManager.AddFile(folderPath, filePath);
-				// The source is deleted only after AddFile has returned.
-				System.IO.File.Delete(filePath);
+				// The source is deleted only after AddFile has returned, through the mail store so
+				// that the list drops its row.
+				((MailDirManager)Base.mailDirManager).DeleteFile(filePath);
 			}
 		}
 
@@ -180,6 +181,8 @@ namespace MailClient
 		{
 			foreach (Rule r in rules)
 			{
+				// A message that a rule has moved away gets no further rule.
+				if (!File.Exists(filePath)) break;
 				int index;
 				// For a redirect, this rule's regex must match, and then the target rule's own
 				// regex is tested again inside Evaluate. The target rule also runs in its own turn
