@@ -78,6 +78,7 @@ namespace MailClient.Tests
 			Base.startInTempDir = false;
 			Base.mailTo = "";
 			ReceiveMailWindow.currentFolderPath = null;
+			typeof(Base).Assembly.GetType("MailClient.FormStarter").GetField("mainWindow").SetValue(null, null);
 			new Base().Initialise();
 			Base.icon = Base.LoadIconFromFile("dm.ico");
 			ReceiveMailWindow.AddImageToImageList(Base.folderImageList, "tree.bmp");
@@ -108,7 +109,7 @@ namespace MailClient.Tests
 			Base.accountManager = new AccountManager(Base.basePath);
 		}
 
-		/// <summary> The text of the status window that a communicator opened on its own thread. </summary>
+		/// <summary> The text of the status window that a communicator opened through FormStarter. </summary>
 		public static string StatusText()
 		{
 			foreach (Form form in Base.forms.ToArray())
@@ -117,19 +118,34 @@ namespace MailClient.Tests
 			return "";
 		}
 
-		/// <summary> The To line of the compose window that FormStarter opened on its own thread. </summary>
+		/// <summary> The To line of the compose window that FormStarter opened. </summary>
 		public static string ComposeTo()
 		{
 			Form compose = (Form)Base.forms[0];
 			return (string)compose.Invoke(new Func<string>(() => Get<TextBox>(compose, "toText").Text));
 		}
 
-		/// <summary> Closes the windows that FormStarter opened on their own threads. </summary>
+		/// <summary> Closes the windows that FormStarter opened. </summary>
 		public static void CloseForms()
 		{
 			foreach (Form form in Base.forms.ToArray())
 				form.Invoke(new MethodInvoker(form.Close));
 			for (int i = 0; i < 100 && Base.forms.Count > 0; i++) Thread.Sleep(100);
+		}
+
+		/// <summary>
+		/// Runs the body on a window thread of its own, and fails when that thread has not ended
+		/// within a minute, as when a window hangs in Mono's X11 driver.
+		/// </summary>
+		public static void WithinAMinute(ThreadStart body)
+		{
+			Exception error = null;
+			Thread thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			Assert.True(thread.Join(60000), "The window thread hung.");
+			if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 		}
 
 		/// <summary> Types the text into the next InputBox that this thread shows, and presses OK. </summary>
@@ -147,9 +163,17 @@ namespace MailClient.Tests
 			Application.Idle += idle;
 		}
 
+		/// <summary>
+		/// Waits up to 30 s for the condition. The test thread owns the main window, so it handles
+		/// the messages that other threads send there meanwhile, as the program's main thread does.
+		/// </summary>
 		public static bool WaitFor(Func<bool> condition)
 		{
-			for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
+			for (int i = 0; i < 300 && !condition(); i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(100);
+			}
 			return condition();
 		}
 

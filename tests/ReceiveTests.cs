@@ -44,6 +44,23 @@ namespace MailClient.Tests
 		}
 
 		[Fact]
+		public void CheckMailFromTheMainWindowBringsMoreMessagesThanTheStatusWindowShowsAtOnce()
+		{
+			Program.WithinAMinute(() =>
+			{
+				ReceiveMailWindow window = StartWithMail(false, true, "secret");
+				for (int i = 3; i <= 12; i++) Server.Drop("alice", Program.Plain("carol@example.test", "Number " + i, "x"));
+				window.Show();
+				Program.Call(window, "CheckMailClick");
+				ListView list = Program.Get<ListView>(window, "messageList");
+				Assert.True(Program.WaitFor(() => list.Items.Count == 12));
+				Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 12")));
+				Program.CloseForms();
+				window.Close();
+			});
+		}
+
+		[Fact]
 		public void WithoutTheDeleteFlagTheMessagesStayOnTheServer()
 		{
 			StartWithMail(false, false, "secret");
@@ -82,8 +99,7 @@ namespace MailClient.Tests
 			window.Show();
 			Program.Call(window, "GetHeadersClick");
 			ListView list = Program.Get<ListView>(window, "messageList");
-			// The list is filled through BeginInvoke, so this thread, which owns it, handles its messages.
-			Assert.True(Program.WaitFor(() => { Application.DoEvents(); return Program.StatusText().Contains("New messages: 2") && list.Items.Count == 2; }));
+			Assert.True(Program.WaitFor(() => Program.StatusText().Contains("New messages: 2") && list.Items.Count == 2));
 			Program.CloseForms();
 			Assert.Equal(Base.tempDirPath, ReceiveMailWindow.currentFolderPath);
 			Assert.DoesNotContain("Line forty-two.", File.ReadAllText(Base.tempDirPath + "/mm1.eml") + File.ReadAllText(Base.tempDirPath + "/mm2.eml"));

@@ -48,10 +48,27 @@ namespace MailClient
 			return CreateForm(formClass, new object[]{});
 		}
 		
-		/// <summary> Creates a new form object on a different thread. </summary>
+		/// <summary>
+		/// Creates a new form object on a different thread. Under Mono the form is made and shown on
+		/// the main window's thread instead, so that one thread reads X events: after it scrolls a
+		/// window, Mono's X11 driver waits for that window's expose event, which another thread's
+		/// message loop could take.
+		/// </summary>
 		public static Form CreateForm(string formClass, object[] parameters)
 		{
 			Type type = Type.GetType(formClass);
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				if (mainWindow != null && mainWindow.InvokeRequired)
+				{
+					return (Form)mainWindow.Invoke(new Func<string, object[], Form>(CreateForm), formClass, parameters);
+				}
+				Form form = (Form)Activator.CreateInstance(type, parameters);
+				Base.forms.Add(form);
+				form.Closed += delegate { Base.forms.Remove(form); };
+				form.Show();
+				return form;
+			}
 			FormStarter formStarter = new FormStarter(type, parameters);
 			// Polls until the new thread has built the form. If Type.GetType or the constructor
 			// fails, that thread dies and this loop never ends.
@@ -60,6 +77,9 @@ namespace MailClient
 			return formStarter.form;
 		}
 		
+		/// <summary> The main window, whose thread makes the forms under Mono. </summary>
+		public static Form mainWindow;
+
 		/// <summary> The class type of the form we are to instantiate. </summary>
 		private Type type;
 		

@@ -47,6 +47,7 @@ namespace MailClient
 		public ReceiveMailWindow()
 		{
 			InitializeComponent();
+			FormStarter.mainWindow = this;
 			Icon = Base.icon;
 			currentFolderPath = Base.startInTempDir ? Base.tempDirPath : Base.mailDirPath + "\\" + Base.INBOX;
 			MailDirManager mailDirManager = (MailDirManager)Base.mailDirManager;

@@ -44,8 +44,7 @@ namespace MailClient
 				}
 				else
 				{
-					statusWindow = new StatusWindow(this);
-					statusWindow.Show();
+					statusWindow = (StatusWindow)FormStarter.CreateForm("MailClient.StatusWindow", new object[] {this});
 					AccountManager.Account account =
 						Base.accountManager.GetAccountAt(accountIndex);
 					if(Base.accountManager.IsImapAccount(accountIndex))

@@ -146,9 +146,11 @@ namespace MailClient
 		public void StopCommunicator()
 		{
 			Message("Stopping communication.\n");
-			// Retries every second until Stop returns true, blocking the calling thread meanwhile.
+			// Retries every second until Stop returns true. The communicator may be waiting for
+			// this thread to run its Invoke, so this thread's messages are handled meanwhile.
 			while (!communicator.Stop())
 			{
+				Application.DoEvents();
 				System.Threading.Thread.Sleep(1000);
 			}
 		}
