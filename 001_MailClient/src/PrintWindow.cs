@@ -113,6 +113,9 @@ namespace MailClient
 			}
 		}
 		private void Print() {
+			// Mono's preview leaves its own controller on the document, so each print sets the
+			// printer's; a preview replaces that one again.
+			printDocument.PrintController = new StandardPrintController();
 			printDocument.Print();
 		}
 		public void PrintFile( string filePath ) {
@@ -225,11 +228,15 @@ namespace MailClient
 			if ( !e.Cancel ) {
 				Graphics graphics = e.Graphics;
 				// The layout is in hundredths of an inch, as the page settings are; Mono's printer
-				// graphics takes each unit as a point, so it is scaled to match.
-				if ( Type.GetType( "Mono.Runtime" ) != null ) {
+				// graphics takes each unit as a point, so it is scaled to match, while a preview's
+				// graphics already takes hundredths. Mono hands one graphics to every page of a
+				// job, so the scaling is undone after each page.
+				System.Drawing.Drawing2D.GraphicsState state = graphics.Save();
+				if ( Type.GetType( "Mono.Runtime" ) != null && !printDocument.PrintController.IsPreview ) {
 					graphics.ScaleTransform( 0.72f, 0.72f );
 				}
 				this.PrintPage ( graphics );
+				graphics.Restore( state );
 				// A stored position of 0 means the text is finished. A page that stopped at index
 				// 0 would also end the job.
 				if ( this.richTextBoxPosition != 0 ) {
