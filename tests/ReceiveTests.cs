@@ -115,6 +115,7 @@ namespace MailClient.Tests
 			new ServerOperation(0, ServerOperation.DELETE_OPERATION, list.SelectedIndices).Run();
 			Assert.Single(Server.Messages("alice"));
 			Assert.Contains("Subject: " + first, File.ReadAllText(Server.Messages("alice")[0]));
+			Program.CloseForms();
 			window.Close();
 		}
 
