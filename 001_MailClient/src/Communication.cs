@@ -35,30 +35,27 @@ namespace MailClient
 			try
 			{
 				// Retrieve the socket from the async object
-				tcpClient = (TcpClient)ar.AsyncState;
-				// The field is replaced only here, so a failed connect leaves the previous client
-				// in place.
-				if(tcpClient.Connected)
-				{
-					// Complete the connection.
-					tcpClient.EndConnect(ar);
-					// Signalling only after EndConnect means a waiting ConnectWithTimeout sees a
-					// completed connection.
-					allDone.Set();
-				}
+				TcpClient client = (TcpClient)ar.AsyncState;
+				// Complete the connection. EndConnect throws when the connect was refused or the
+				// client was closed after a timeout, so the field is replaced only by a connected
+				// client.
+				client.EndConnect(ar);
+				tcpClient = client;
 			}
 			catch(Exception e)
 			{
 				messageListener.Message(e.Message);
 			}
+			// Signalled after EndConnect, whether it succeeded or not, so a waiting
+			// ConnectWithTimeout sees a completed connection, and a refused one ends the wait at once.
+			allDone.Set();
 		}
 		
 		/// <summary> Implements telnet connect with a timeout.</summary>
 		public bool ConnectWithTimeout(string server, int timeout)
 		{
-			// Only the first address is tried; a host that resolves to IPv6 first would fail,
-			// since the socket is IPv4-only.
-			IPAddress[] addressList = Dns.GetHostAddresses(server);
+			// The socket is IPv4-only, so only the IPv4 addresses are tried, the first of them.
+			IPAddress[] addressList = Array.FindAll(Dns.GetHostAddresses(server), a => a.AddressFamily == AddressFamily.InterNetwork);
 			if(addressList.Length>0)
 			{
 				// Create the TCP/IP socket.
@@ -69,9 +66,11 @@ namespace MailClient
 				
 				// Wait for the callback signal or the timeout
 				tcpClient.BeginConnect(addressList[0], port, new AsyncCallback(ConnectCallBack), tcpClient);
-				// WaitOne returns false on timeout; the pending connect is not cancelled and may
-				// still complete later.
-				bool isConnected = allDone.WaitOne(timeout, false);		
+				// WaitOne returns false on timeout; the client of a connect that timed out or failed
+				// is closed, so a pending connect cannot complete later.
+				bool isConnected = allDone.WaitOne(timeout, false) && tcpClient.Connected;
+				if(!isConnected)
+					tcpClient.Close();
 				return isConnected;
 			}
 			return false;
@@ -112,7 +111,8 @@ namespace MailClient
 			catch
 			{
 				// Any failure, including DNS lookup and a missing greeting, is reported only as
-				// false.
+				// false, and a connected client is closed.
+				Disconnect();
 				return false;
 			}
 			return false;
@@ -217,8 +217,8 @@ namespace MailClient
 			{
 				// make sure the file starts with an extra header to indicate it has not been read yet.
 				destination.Write(asciiEncoding.GetBytes("X-DMRead: FALSE\r\n"), 0, asciiEncoding.GetByteCount("X-DMRead: FALSE\r\n"));
-				// numberOfBytes must be exact; if the server closes early, Read returns 0 and this
-				// loop never ends.
+				// numberOfBytes must be exact; if the server closes early, Read returns 0 and the
+				// download fails.
 				while(totalNumberOfBytesRead != numberOfBytes)
 				{
 					int numberOfBytesRead = 0;
@@ -232,6 +232,8 @@ namespace MailClient
 					{
 						numberOfBytesRead = networkStream.Read(buffer, 0, TRANSFER_SIZE);
 					}
+					if(numberOfBytesRead == 0)
+						throw new ProtocolException("Communication error: the server closed the connection.");
 					totalNumberOfBytesRead += numberOfBytesRead;
 					// Write to disk
 					destination.Write(buffer, 0, numberOfBytesRead);
@@ -315,27 +317,34 @@ namespace MailClient
 			{
 				messageListener.Message("Connected to " + protocol + " server.\r\n");
 				
-				numberOfMessages = Login(username, password);
-				messageListener.Message("Found " + numberOfMessages + ".\r\n");
-				
-				if(numberOfMessages>0)
+				try
 				{
-					// Message numbers start at 1. Deleting while looping keeps the numbering,
-					// since the subclasses only mark messages as deleted.
-					for(int i=1; i<=numberOfMessages; i++)
+					numberOfMessages = Login(username, password);
+					messageListener.Message("Found " + numberOfMessages + ".\r\n");
+					
+					if(numberOfMessages>0)
 					{
-						DownloadToFolder(folderPath, i, onlyRetrieveHeaders);
-						messageListener.Message("\tDone.\r\n");
-						
-						if(deleteMailFromServer)
+						// Message numbers start at 1. Deleting while looping keeps the numbering,
+						// since the subclasses only mark messages as deleted.
+						for(int i=1; i<=numberOfMessages; i++)
 						{
-							DeleteMessage(i);
+							DownloadToFolder(folderPath, i, onlyRetrieveHeaders);
+							messageListener.Message("\tDone.\r\n");
+							
+							if(deleteMailFromServer)
+							{
+								DeleteMessage(i);
+							}
 						}
 					}
+					// Logout runs only if every download succeeds; after an exception the
+					// connection is closed without it.
+					Logout();
 				}
-				// Logout runs only if every download succeeds; an exception leaves the connection
-				// open.
-				Logout();
+				finally
+				{
+					Disconnect();
+				}
 			}
 			else
 			{
@@ -453,10 +462,8 @@ namespace MailClient
     	private string errorString;
     	
     	/// <summary> Creates a new Protocol Exception with the specified error string. </summary>
-    	public ProtocolException(string s)
+    	public ProtocolException(string s) : base(s)
     	{
-    		// The base Message is not set, so code reading Message instead of ToString loses the
-    		// server text.
     		errorString = s;
     	}
     	

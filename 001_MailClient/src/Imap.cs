@@ -171,7 +171,9 @@ namespace MailClient
 		/// <summary> Sends a logout command to the IMAP server. </summary>
 		public override void Logout()
 		{
+			// CLOSE expunges the messages marked deleted; LOGOUT then ends the session.
 			SendToServer(logoutString, standardError);
+			SendToServer(uid + " LOGOUT\r\n", standardError);
 			Disconnect();
 		}
 		

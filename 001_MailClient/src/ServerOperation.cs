@@ -86,6 +86,11 @@ namespace MailClient
 			}
 			catch (Exception e) 
 			{
+				// The connection is closed also when the server failed a command after the connect.
+				if(communication != null)
+				{
+					communication.Disconnect();
+				}
 				if(!stopRequested)
 				{
 					statusWindow.Message(e.ToString());
@@ -108,8 +113,17 @@ namespace MailClient
 			int count = -1;
 			if (communication.Connect(server))
 			{
-				count = communication.Login(username, password);
-				communication.Logout();
+				// A login that fails, as with a wrong password, counts as no answer from this
+				// account, and the scan goes on with the others.
+				try
+				{
+					count = communication.Login(username, password);
+					communication.Logout();
+				}
+				catch
+				{
+					communication.Disconnect();
+				}
 			}
 			return count;
 		}

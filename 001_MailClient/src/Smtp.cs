@@ -47,24 +47,32 @@ namespace MailClient
 			if(Connect(server))
 			{
 				messageListener.Message("Connected to SMTP server.\r\n");
-				if(Login(username, password) == 0)
+				try
 				{
-					messageListener.Message("Logged in.\r\n");
-					SendToServer("MAIL FROM: <" + StripLineBreaks(from) + ">\r\n", 
-						standardError);
-					foreach(string recipient in to)
+					if(Login(username, password) == 0)
 					{
-						SendToServer("RCPT TO: <" + StripLineBreaks(recipient) + ">\r\n", 
+						messageListener.Message("Logged in.\r\n");
+						SendToServer("MAIL FROM: <" + StripLineBreaks(from) + ">\r\n", 
 							standardError);
+						foreach(string recipient in to)
+						{
+							SendToServer("RCPT TO: <" + StripLineBreaks(recipient) + ">\r\n", 
+								standardError);
+						}
+						FileInfo fileInfo = new FileInfo(filePath);
+						messageListener.Message("Sending " + fileInfo.Length + " bytes to " 
+							+ to.Length + " recipients.\r\n");
+						SendToServer("DATA\r\n", standardError);
+						UploadFile(filePath);
+						SendToServer("\r\n.\r\n", standardError);
 					}
-					FileInfo fileInfo = new FileInfo(filePath);
-					messageListener.Message("Sending " + fileInfo.Length + " bytes to " 
-						+ to.Length + " recipients.\r\n");
-					SendToServer("DATA\r\n", standardError);
-					UploadFile(filePath);
-					SendToServer("\r\n.\r\n", standardError);
+					Logout();
 				}
-				Logout();
+				finally
+				{
+					// Closes the connection also when the server refused a command.
+					Disconnect();
+				}
 				return true;
 			}
 			messageListener.Message("Could not connect to SMTP server.\r\n");
