@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -84,11 +87,13 @@ namespace MailClient.Tests
 			ReceiveMailWindow window = StartWithMail(false, true, "secret");
 			Base.mailDirManager.AddFolder(Program.Folder("work"));
 			Base.mailDirManager.AddFolder(Program.Folder("copies"));
-			File.WriteAllText(Base.basePath + "/rules.txt", "Subject\tFirst\tMoveFileToFolder\twork\r\nFrom\texample\tCopyFileToFolder\tcopies\r\n");
+			File.WriteAllText(Base.basePath + "/rules.txt", "Cc\tx\tCopyFileToFolder\tcopies\r\nSubject\tFirst\tMoveFileToFolder\twork\r\n" +
+				"Subject\tSecond\tRule3\r\nFrom\texample\tCopyFileToFolder\tcopies\r\n");
 			Assert.DoesNotContain("Exception", CheckMail());
 			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("inbox")));
 			Assert.Contains("First", File.ReadAllText(Program.Folder("work") + "/mm1.eml"));
 			Assert.Contains("Second", File.ReadAllText(Program.Folder("copies") + "/mm1.eml"));
+			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("copies")));
 			Assert.Equal("Second", Program.Get<ListView>(window, "messageList").Items.Cast<ListViewItem>().Single().SubItems[2].Text);
 		}
 
@@ -120,9 +125,45 @@ namespace MailClient.Tests
 		}
 
 		[Fact]
+		public void ARefusedConnectionFailsAtOnceAndAMessageCutShortFailsItsDownload()
+		{
+			Program.Start();
+			TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			Pop pop = new Pop(new StatusWindow(null));
+			pop.port = ((IPEndPoint)server.LocalEndpoint).Port;
+			server.Stop();
+			Stopwatch watch = Stopwatch.StartNew();
+			Assert.False(pop.Connect("localhost"));
+			Assert.True(watch.Elapsed.TotalSeconds < 10, "slow");
+
+			server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			new Thread(() =>
+			{
+				using (TcpClient client = server.AcceptTcpClient())
+				{
+					StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+					writer.Write("* OK ready\r\n");
+					new StreamReader(client.GetStream()).ReadLine();
+					writer.Write("* 1 FETCH (RFC822 {500}\r\nFrom: cut\r\n");
+				}
+			}).Start();
+			Imap imap = new Imap(new StatusWindow(null));
+			imap.port = ((IPEndPoint)server.LocalEndpoint).Port;
+			Assert.True(imap.Connect("localhost"), "imap");
+			Program.WithinAMinute(() => Assert.ThrowsAny<System.Exception>(() => imap.DownloadMessage(Base.GetTempFilePath(), 1, false)));
+			server.Stop();
+		}
+
+		[Fact]
 		public void TheTrayScanSwitchesToTheNewMailIconWhileMailWaits()
 		{
-			StartWithMail(false, false, "secret");
+			StartWithMail(false, false, "wrong");
+			string[] wrong = File.ReadAllLines(Base.basePath + "/account_data.cfg");
+			Program.UseAccount(false, false, "secret");
+			File.WriteAllLines(Base.basePath + "/account_data.cfg", wrong.Concat(File.ReadAllLines(Base.basePath + "/account_data.cfg")));
+			Base.accountManager = new AccountManager(Base.basePath);
 			NotifyIcon notifyIcon = new NotifyIcon();
 			notifyIcon.Icon = Base.icon;
 			ServerOperation scan = new ServerOperation(ServerOperation.SCAN_OPERATION, notifyIcon);

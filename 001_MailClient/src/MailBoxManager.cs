@@ -112,11 +112,11 @@ namespace MailClient
 				do
 				{
 					line = reader.ReadLine();
-					if(line != fileIdentifier)
+					if(line != null && line != fileIdentifier)
 					{
 						writer.WriteLine(line);
 					}
-				}while(line != fileIdentifier);
+				}while(line != null && line != fileIdentifier);
 				do
 				{
 					line = reader.ReadLine();

@@ -4,6 +4,7 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
@@ -118,10 +119,9 @@ namespace MailClient {
 				listView.BeginInvoke (addItemDelegate, new object[] {filePath});
 			}
 			else {
-				// The index is read after the copy, so it is the new file's number when the
-				// numbers have no gaps.
-				int fileIndex = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder (
-				                    ReceiveMailWindow.currentFolderPath);
+				// The index is the new file's own number, taken from its name, so adds posted one
+				// after another each keep theirs.
+				int fileIndex = int.Parse (Path.GetFileNameWithoutExtension (filePath).Substring (2));
 				ListViewItem newLvi = CreateListViewItem (filePath, fileIndex);
 				listView.Items.Add (newLvi);
 				listView.Items[listView.Items.Count - 1].EnsureVisible ();
@@ -375,10 +375,10 @@ namespace MailClient {
 			}
 			finally {
 				fileStream.Close ();
+				// The cache is used once; it is deleted after a load, and after one that failed,
+				// so later changes cannot be hidden by it.
+				File.Delete (filePath);
 			}
-			// The cache is used once; it is deleted after a successful load so later changes
-			// cannot be hidden by it.
-			File.Delete (filePath);
 		}
 
 		private ListViewItem CreateListViewItem (string filePath,
@@ -443,9 +443,10 @@ namespace MailClient {
 		public int CountFiles (string folderPath) {
 			int result;
 			lock (this) {
-				// Counts only files named by the mm*.eml pattern, so the cache file is never
-				// counted.
-				result =  (Directory.GetFiles (folderPath, "mm*.eml")).Length;
+				// Counts only files named mm<number>.eml, the names the other methods look for, so
+				// the cache file and any other name are never counted.
+				result =  Array.FindAll (Directory.GetFiles (folderPath, "mm*.eml"),
+				                         f => Regex.IsMatch (f, @"(^|[\\/])mm[1-9][0-9]*\.eml$")).Length;
 			}
 			return result;
 		}

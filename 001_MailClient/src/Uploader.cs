@@ -67,18 +67,22 @@ namespace MailClient
 				return;
 			}
 			
+			int lastFileNo = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder(Base.mailDirPath + "\\outbox");
 			string queuedFilePath;
 			// The count is taken once; files are found by number, with gaps skipped, so numbering
 			// need not be contiguous.
 			for(int i=0; i<numberOfFiles; i++)
 			{
 				queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
-				// If a file is removed after counting, this loop never ends.
-				while(!File.Exists(queuedFilePath))
+				// The search stops at the highest number counted, so a file removed after counting
+				// ends the run.
+				while(!File.Exists(queuedFilePath) && currentFileNo <= lastFileNo)
 				{
 					currentFileNo++;
 					queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
 				}
+				if(!File.Exists(queuedFilePath))
+					break;
 				Header header = new Header(queuedFilePath);
 				string server = header.GetFieldValue("X-DMServer");
 				string from = header.GetFieldValue("X-DMOriginalFrom");

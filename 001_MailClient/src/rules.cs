@@ -22,7 +22,7 @@ namespace MailClient
 			private string field;
 			private string regEx;
 			private string actionName;
-			private string[] actionArgs;
+			private string[] actionArgs = new string[0];
 
 			public Rule(string[] args)
 			{
@@ -61,9 +61,10 @@ namespace MailClient
 /// </summary>
 			public bool Matches(string filePath)
 			{
-				// A missing field gives null, which Regex.Match rejects with
-				// ArgumentNullException.
+				// A message without the field does not match.
 				string fieldText = Header.GetFieldValue(filePath, field);
+				if (fieldText == null)
+					return false;
 				Regex expr = new Regex(regEx);
 				Match m = expr.Match(fieldText);
 				return m.Success;
@@ -112,9 +113,13 @@ namespace MailClient
 				Base.mailDirManager.AddFile(folderPath, filePath);
 			}
 
-			public void DeleteFile(string folderPath, int index)
+			/// <summary>
+			/// Deletes the file at the index given in the rule from the folder of the message.
+			/// </summary>
+			public void DeleteFile(string filePath, string index)
 			{
-				Base.mailDirManager.DeleteFile(folderPath, index);
+				string folderPath = Path.GetDirectoryName(filePath.Replace('\\', Path.DirectorySeparatorChar));
+				Base.mailDirManager.DeleteFile(folderPath, int.Parse(index));
 			}
 
 			public void MoveFileToFolder(string filePath, string folderName)
@@ -179,24 +184,27 @@ namespace MailClient
 
 		public void Apply(string filePath)
 		{
+			ArrayList applied = new ArrayList();
 			foreach (Rule r in rules)
 			{
 				// A message that a rule has moved away gets no further rule.
 				if (!File.Exists(filePath)) break;
 				int index;
 				// For a redirect, this rule's regex must match, and then the target rule's own
-				// regex is tested again inside Evaluate. The target rule also runs in its own turn
-				// of this loop.
+				// regex is tested again inside Evaluate. Each rule is applied to a message once,
+				// so a target that a redirect has applied is passed over in its own turn.
 				if ((index = r.GetRedirectionNo()) != Rule.NO_RULE_REDIRECTION)
 				{
-					if (r.Matches(filePath))
+					if (r.Matches(filePath) && !applied.Contains(rules[index]))
 					{
 						ApplyRuleN(filePath, index);
+						applied.Add(rules[index]);
 					}
 				}
-				else
+				else if (!applied.Contains(r))
 				{
 					r.Evaluate(filePath);
+					applied.Add(r);
 				}
 			}	
 		}
