@@ -54,11 +54,16 @@ namespace MailClient.Tests
 		{
 			Program.Start();
 			Program.UseAccount(false, false, "secret");
+			string[] lines = File.ReadAllLines(Base.basePath + "/account_data.cfg");
+			lines[6] = "/home/alice/inbox";
+			File.WriteAllLines(Base.basePath + "/account_data.cfg", lines);
+			Base.accountManager = new AccountManager(Base.basePath);
 			AccountsWindow window = new AccountsWindow();
 			Program.Get<ComboBox>(window, "accountsBox").SelectedIndex = 0;
 			Program.Call(window, "RemoveClick");
 			Program.Call(window, "CancelClick");
 			Assert.Equal("alice", new AccountManager(Base.basePath).GetAccountAt(0).accountName);
+			Assert.Equal("/home/alice/inbox", File.ReadAllLines(Base.basePath + "/account_data.cfg")[6]);
 		}
 
 		[Fact]

@@ -26,6 +26,8 @@ namespace MailClient.Tests
 
 			Base.config.password = "door";
 			Config.Write(Base.config);
+			Config.Write(Base.config);
+			Assert.Equal("door", Base.config.password);
 			Assert.Equal("door", Config.Read().password);
 			window.Dispose();
 		}

@@ -92,15 +92,19 @@ namespace MailClient {
 				if (imap) {
 					value |= IMAP_MASK;
 				}
-				// Writes the inbox line empty, so reading it back always uses the default inbox
-				// path.
+				// The default inbox path is written as an empty line, as it was read, and any other
+				// inbox path as it is.
+				string defaultInboxFolderPath = accountsFolderPath
+				                  + Path.DirectorySeparatorChar + "maildir"
+				                  + Path.DirectorySeparatorChar + "Inbox";
 				return accountName + CRLF +
 				       outgoingServerName + CRLF +
 				       fromName + CRLF +
 				       incomingServerName + CRLF +
 				       username + CRLF +
 				       Base.codecs.EncodePasswordString (password)
-				       + "\r\n\r\n" + value + CRLF;
+				       + CRLF + (inboxFolderPath == defaultInboxFolderPath ? "" : inboxFolderPath)
+				       + CRLF + value + CRLF;
 			}
 			#endregion
 

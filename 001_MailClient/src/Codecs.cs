@@ -19,12 +19,12 @@ namespace MailClient
 
 		// Seven bit content encoding.
 		const int SEVEN_BIT_ENCODING_UNIT = 1024;
-		const int SEVEN_BIT_MAX_CHAR = 128;
+		const int SEVEN_BIT_MAX_CHAR = 127;
 		const int SEVEN_BIT_LINE_LENGTH = 76;
 
 		// Quoted printable content encoding.
 		const int QUOTED_PRINTABLE_ENCODING_UNIT = 1024;
-		const int QUOTED_PRINTABLE_MAX_CHAR = 128;
+		const int QUOTED_PRINTABLE_MAX_CHAR = 127;
 		const int QUOTED_PRINTABLE_LINE_LENGTH = 76;
 
 		// Rijndael encryption algorithm
@@ -380,6 +380,7 @@ namespace MailClient
             Byte[] key = new Byte[KEY_LENGTH];
             FileStream inReader = new FileStream(Base.basePath + "\\" + KEY_FILENAME, FileMode.Open, FileAccess.Read);
             inReader.Read(key, 0, KEY_LENGTH);
+            inReader.Close();
             return key;
         }
 
@@ -392,6 +393,7 @@ namespace MailClient
             inReader.Read(key, 0, KEY_LENGTH);
             initialisationVector.Initialize();
             inReader.Read(initialisationVector, 0, INITIALISATION_VECTOR_LENGTH);
+            inReader.Close();
             return initialisationVector;
         }
 
@@ -406,7 +408,7 @@ namespace MailClient
             Byte[] initialisationVector;
 
             // Get key from file
-            if (System.IO.File.Exists(KEY_FILENAME))
+            if (System.IO.File.Exists(Base.basePath + "\\" + KEY_FILENAME))
             {
                 key = ReadKey();
                 initialisationVector = ReadInitialisationVector();
@@ -468,7 +470,10 @@ namespace MailClient
             MemoryStream encryptedStream = new MemoryStream(encrypted);
             CryptoStream cryptoStreamDecryptor = new CryptoStream(encryptedStream, rijndaelDecryptor, CryptoStreamMode.Read);
             Byte[] unencrypted = new Byte[encrypted.Length];
-            cryptoStreamDecryptor.Read(unencrypted, 0, unencrypted.Length);
+            // A read may return fewer bytes than asked for, so reading goes on until the end.
+            int total = 0, bytesRead;
+            while ((bytesRead = cryptoStreamDecryptor.Read(unencrypted, total, unencrypted.Length - total)) > 0)
+                total += bytesRead;
             return unencrypted;
         }
         #endregion

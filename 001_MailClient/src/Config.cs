@@ -95,12 +95,13 @@ namespace MailClient
 		{
 			BinaryFormatter binaryFormatter = new BinaryFormatter();
 			Stream stream = null;
+			string password = config.password;
 			try
 			{
 				if(config.password.Length>0)
 				{
-					// This changes the caller's object, so after Write it holds the encoded
-					// password until it is read back in.
+					// The encoded password is written, and the caller's object gets its own back
+					// below, so a later Write encodes it once again.
 					config.password = Base.codecs.EncodePasswordString(config.password);
 				}
 				stream = new FileStream(configFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
@@ -108,6 +109,7 @@ namespace MailClient
 			}
 			finally
 			{
+				config.password = password;
 				if(stream!=null)
 				{
 					stream.Close();
