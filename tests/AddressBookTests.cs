@@ -91,6 +91,8 @@ namespace MailClient.Tests
 			Program.Start();
 			ListView list;
 			AddressBookWindow window = Open(new Form(), out list);
+			Program.Call(window, "DeserializeClick");
+			Assert.Contains("ab.dat", Program.Notes.Texts.Single());
 			using (FileStream file = File.Create(Base.basePath + "/ab.dat"))
 				new BinaryFormatter().Serialize(file, new[] { new ListViewItem(new[] { "Bob", "bob@example.test" }) });
 			Program.Call(window, "DeserializeClick");

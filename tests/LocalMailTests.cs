@@ -51,7 +51,7 @@ namespace MailClient.Tests
 				"Content-Type: text/plain\nContent-Transfer-Encoding: base64\n\n" + Base64(System.Text.Encoding.ASCII.GetBytes("Look at this.")) +
 				"\n--XYZ\nContent-Type: image/png\nContent-Transfer-Encoding: base64\n\n" + Base64(png.ToArray()) +
 				"\n--XYZ\nContent-Type: application/octet-stream\nContent-Transfer-Encoding: base64\nContent-Disposition: attachment; filename=\"data.bin\"\n\n" +
-				Base64(data) + "\n--XYZ--\n");
+				Base64(data) + "\n--XYZ\nContent-Type: text/plain\nContent-Disposition: attachment\n\nnameless\n--XYZ--\n");
 			Program.AddMessage("inbox", Program.Plain("dave@example.test", "Quoted", "Caf=C3=A9 at 10=2E30=\nsoft").Replace("text/plain", "text/plain\nContent-Transfer-Encoding: quoted-printable"));
 			StartWindow();
 			Assert.Equal(Color.Blue, list.Items[0].ForeColor);
@@ -61,11 +61,11 @@ namespace MailClient.Tests
 			Assert.DoesNotContain("X-DMRead", File.ReadAllText(path));
 			Assert.Equal("Look at this.", Program.Get<RichTextBox>(window, "messageText").Text.Trim());
 			Assert.Equal(new Size(4, 3), Program.Get<PictureBox>(window, "messagePicture").Image.Size);
-			ListViewItem attachment = Program.Get<ListView>(window, "attachmentList").Items.Cast<ListViewItem>().Single();
-			Assert.Equal("data.bin", attachment.Text);
+			ListViewItem attachment = Program.Get<ListView>(window, "attachmentList").Items[0];
+			Assert.Equal(new[] { "data.bin", "" }, Program.Get<ListView>(window, "attachmentList").Items.Cast<ListViewItem>().Select(i => i.Text));
 			Assert.Equal(data, File.ReadAllBytes(((Email)attachment.Tag).DecodeToFile()));
 			Program.Call(window, "RefreshList");
-			Assert.Equal("1", list.Items[0].SubItems[4].Text);
+			Assert.Equal("2", list.Items[0].SubItems[4].Text);
 
 			Select(1);
 			Assert.Equal("Caf\u00e9 at 10.30soft", Program.Get<RichTextBox>(window, "messageText").Text.Trim());
@@ -146,8 +146,12 @@ namespace MailClient.Tests
 			Program.AddMessage("inbox", Program.Plain("dave@example.test", "Lunch again", "x"));
 			StartWindow();
 			SearchWindow search = new SearchWindow(window);
-			Program.Get<ComboBox>(search, "field").SelectedIndex = field;
-			Program.Get<ComboBox>(search, "contains").SelectedIndex = contains ? 0 : 1;
+			search.Show();
+			if (field > 0)
+			{
+				Program.Get<ComboBox>(search, "field").SelectedIndex = field;
+				Program.Get<ComboBox>(search, "contains").SelectedIndex = contains ? 0 : 1;
+			}
 			Program.Get<TextBox>(search, "searchString").Text = field == 0 ? "carol" : "Lunch";
 			Program.Call(search, "OkClick");
 			Assert.Equal("Found " + found + " files.", Program.Notes.Texts.Last());
@@ -182,6 +186,13 @@ namespace MailClient.Tests
 			Assert.False(Directory.Exists(Program.Folder("inbox") + "/trips"));
 			Assert.Empty(tree.Nodes.Cast<TreeNode>().First(n => n.Text == "inbox").Nodes);
 			Assert.Equal(2, list.Items.Count);
+
+			ShowFolder("drafts");
+			File.Copy(Program.Folder("inbox") + "/mm1.eml", Program.Folder("inbox") + "/mm9.eml");
+			MailDirManager manager = (MailDirManager)Base.mailDirManager;
+			Assert.ThrowsAny<Exception>(() => manager.Refresh(Program.Folder("inbox")));
+			manager.Refresh(Program.Folder("inbox"));
+			Assert.Equal(3, list.Items.Count);
 		}
 
 		[Fact]

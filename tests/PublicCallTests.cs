@@ -39,11 +39,19 @@ namespace MailClient.Tests
 
 			Assert.Equal("plain words\r\n", RoundTrip(Codecs.EncodeFile7Bit, (a, b) => File.Copy(a, b), "plain words\n").Replace(Environment.NewLine, "\r\n"));
 			Assert.Equal("Text is not seven bit compatible.", Assert.Throws<Exception>(() => Codecs.EncodeFile7Bit(Temp("\u00e9"), Base.GetTempFilePath())).Message);
+			string euro = Base.GetTempFilePath();
+			File.WriteAllBytes(euro, new byte[] { 0x80 });
+			Assert.Throws<Exception>(() => Codecs.EncodeFile7Bit(euro, Base.GetTempFilePath()));
+			Codecs.EncodeFileQuotedPrintable(euro, encoded);
+			Assert.Equal("=80", File.ReadAllText(encoded));
 
 			Assert.NotEqual("door", Base.codecs.EncodePasswordString("door"));
 			Assert.Equal("door", new Codecs().DecodePasswordString(Base.codecs.EncodePasswordString("door")));
 			Assert.Equal(text, RoundTrip(Base.codecs.EncryptFile, new Codecs().DecryptFile, text));
 			Assert.True(File.Exists(Base.basePath + "/rijndael.dat"));
+			Directory.SetCurrentDirectory(Path.GetTempPath());
+			try { Assert.Equal("door", new Codecs().DecodePasswordString(Base.codecs.EncodePasswordString("door"))); }
+			finally { Directory.SetCurrentDirectory(Base.basePath); }
 		}
 
 		[Fact]
@@ -65,6 +73,10 @@ namespace MailClient.Tests
 			Assert.Equal("attached", File.ReadAllText(parsed.SearchByFieldAttribute("Content-Disposition", "attachment").Single().DecodeToFile()));
 			Assert.Equal(1, parsed.GetAttachmentCount());
 			Assert.Equal("Parts", Header.GetFieldValue(written, "subject"));
+			string tight = Temp("Subject:Tight\r\nX-Empty:\r\n\r\nxaaab\r\n");
+			Assert.Equal("Tight", Header.GetFieldValue(tight, "Subject"));
+			Assert.Equal("", Header.GetFieldValue(tight, "X-Empty"));
+			Assert.Equal(1, Email.Search(tight, "aab"));
 
 			Assert.Equal("bob@example.test,carol@example.test", Email.GetEmailAddresses("Bob <bob@example.test>, carol@example.test|Bob, Carol"));
 			Assert.True(Email.IsAddressLineValid("Bob <bob@example.test>, carol@example.test"));
@@ -93,6 +105,8 @@ namespace MailClient.Tests
 			int index = ((System.Windows.Forms.TreeNode[])manager.GetFolderTree()).ToList().FindIndex(n => n.Text == "inbox");
 			Assert.Equal(int.Parse("2" + index), manager.GetFolderId(inbox));
 			Assert.Equal(-1, manager.GetFolderId(Program.Folder("nowhere")));
+			File.WriteAllText(inbox + "/mmold.eml", "x");
+			Program.WithinAMinute(() => Assert.Equal(2, manager.HighestIndexInFolder(inbox)));
 		}
 
 		[Fact]
@@ -129,6 +143,12 @@ namespace MailClient.Tests
 			File.WriteAllText(Base.basePath + "/rules.txt", "Subject only\r\n");
 			Exception error = Assert.ThrowsAny<Exception>(() => Activator.CreateInstance(typeof(Base).Assembly.GetType("MailClient.Rules"), true));
 			Assert.Equal("Rule reading error.", error.InnerException.ToString());
+			File.WriteAllText(Base.basePath + "/rules.txt", "Subject\tSpam\tDeleteFile\t0\r\n");
+			new ReceiveMailWindow();
+			string spam = Program.AddMessage("inbox", Program.Plain("carol@example.test", "Spam", "x"));
+			Type rulesType = typeof(Base).Assembly.GetType("MailClient.Rules");
+			rulesType.GetMethod("Apply").Invoke(Activator.CreateInstance(rulesType, true), new object[] { spam });
+			Assert.False(File.Exists(spam));
 
 			using (FileStream file = File.Create(Base.basePath + "/config.dat"))
 				new BinaryFormatter().Serialize(file, new System.Collections.ArrayList { "foreign" });
@@ -157,6 +177,8 @@ namespace MailClient.Tests
 			Assert.Contains("carol", left);
 			Assert.DoesNotContain("dave", left);
 			Assert.DoesNotContain("erin", left);
+			Program.WithinAMinute(() => mailBox.DeleteItem(folder, "From nobody@example.test"));
+			Assert.Equal(left, File.ReadAllText(folder + ".mbx"));
 
 			mailBox.DeleteFolder(folder);
 			Assert.False(File.Exists(folder + ".mbx"));

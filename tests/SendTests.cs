@@ -36,15 +36,19 @@ namespace MailClient.Tests
 		public void SendNowDeliversAQuotedPrintableBodyAndABinaryAttachment()
 		{
 			Start();
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 			string attachment = Base.basePath + "/data.bin";
 			byte[] bytes = Enumerable.Range(0, 600).Select(i => (byte)(i * 7)).ToArray();
 			File.WriteAllBytes(attachment, bytes);
 			SendMailWindow window = Compose("Bob <bob@example.test>", "Menu", "Caf\u00e9 at 10.30\n.\nS\u00fc\u00df");
 			Program.Get<ListBox>(window, "attachmentList").Items.Add(attachment);
 			Program.Call(window, "SendNowClick");
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 
 			Email email = WaitForBobsMail(1);
 			Assert.Equal("Menu", email.EmailHeader.GetFieldValue("Subject"));
+			Assert.Matches(@" \d\d:\d\d:\d\d [+-]\d{4}$", email.EmailHeader.GetFieldValue("Date"));
 			Email text = email.FindFirstMessage("text/plain");
 			Assert.Equal("quoted-printable", text.EmailHeader.GetFieldValue("Content-Transfer-Encoding"));
 			Assert.Equal("Caf\u00e9 at 10.30\r\n.\r\nS\u00fc\u00df", File.ReadAllText(text.DecodeToFile()).TrimEnd());
@@ -97,7 +101,7 @@ namespace MailClient.Tests
 
 			new Uploader(null, true).Run();
 			Program.CloseForms();
-			Assert.Equal(2, Server.Messages("bob").Length);
+			Assert.True(Program.WaitFor(() => Server.Messages("bob").Length == 2));
 			Assert.Equal(1, Base.mailDirManager.CountFiles(Program.Folder("outbox")));
 			Assert.Contains("Subject: Stuck", File.ReadAllText(Program.Folder("outbox") + "/mm1.eml"));
 		}
@@ -142,6 +146,9 @@ namespace MailClient.Tests
 			Assert.Equal("Re: Lunch", Program.Get<TextBox>(window, "subjectText").Text);
 			string body = Program.Get<RichTextBox>(window, "messageText").Text;
 			Assert.StartsWith("On Mon, 14 Dec 2026 10:00:00 +0000, Carol <carol@example.test> wrote:\n> Noon?\n> Or one?", body.Replace("\r", ""));
+			string deal = Program.AddMessage("inbox", Program.Plain("\"Save $5 or $10\" <deals@example.test>", "Deal", "x"));
+			Assert.StartsWith("On Mon, 14 Dec 2026 10:00:00 +0000, \"Save $5 or $10\" <deals@example.test> wrote:",
+				Program.Get<RichTextBox>(new SendMailWindow(deal, (int)MailType.Reply), "messageText").Text);
 
 			Program.Get<TextBox>(window, "toText").Text = "bob@example.test";
 			Program.Call(window, "SendNowClick");

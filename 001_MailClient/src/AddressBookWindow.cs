@@ -368,6 +368,11 @@ namespace MailClient
 		private void DeserializeClick(object sender, EventArgs e)
 		{
 			string filePath = Base.basePath + @"\ab.dat";
+			if (!File.Exists(filePath))
+			{
+				Base.MessageNotification.Message("Could not find " + filePath + ".");
+				return;
+			}
 			BinaryFormatter binFormat = new BinaryFormatter();
 			binFormat.Binder = new AddressBookBinder();
 			ListViewItem[] nListViewItems;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Globalization;
 
 using System.Text.RegularExpressions;
 using System.IO.Compression;
@@ -230,6 +231,9 @@ namespace MailClient
 					}
 					else
 					{
+						// A partial match is read again from its second byte, so a match that
+						// starts inside it is found.
+						fileStream.Seek(-textIndex, SeekOrigin.Current);
 						textIndex = 0;
 					}
 				}
@@ -312,7 +316,7 @@ namespace MailClient
 			}
 			string dateString = days[(int)dateTime.DayOfWeek] + ", " 
 				+ dateTime.Day + " " + months[dateTime.Month - 1]
-				+ " " + dateTime.Year + " " + dateTime.ToLongTimeString() + " "
+				+ " " + dateTime.Year + " " + dateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " "
 				+ timeZone;
 			return dateString;
 		}

@@ -22,18 +22,27 @@ namespace MailClient
 		/// <summary> Creates the form and runs its message loop. </summary>
 		private void Run()
 		{
-			// Determine parameter types
-			Type[] paramTypes = new Type[parameters.Length];
-			int i;
-			for(i=0; i<parameters.Length; i++)
+			try
 			{
-				// A null parameter would throw here; constructor matching uses exact runtime
-				// types.
-				paramTypes[i] = parameters[i].GetType();
+				// Determine parameter types
+				Type[] paramTypes = new Type[parameters.Length];
+				int i;
+				for(i=0; i<parameters.Length; i++)
+				{
+					// A null parameter throws here; constructor matching uses exact runtime
+					// types.
+					paramTypes[i] = parameters[i].GetType();
+				}
+				// Get the constructor based upon the parameter types and create an instance
+				ConstructorInfo ctor = (ConstructorInfo)type.GetConstructor(paramTypes);
+				form = (Form)ctor.Invoke(parameters);
 			}
-			// Get the constructor based upon the parameter types and create an instance
-			ConstructorInfo ctor = (ConstructorInfo)type.GetConstructor(paramTypes);
-			form = (Form)ctor.Invoke(parameters);
+			catch(Exception e)
+			{
+				// The caller, which waits for the form, throws this in its place.
+				error = e;
+				return;
+			}
 			// Add this form onto the list of all forms
 			Base.forms.Add(form);
 			// Starts a message loop processing for the current thread.
@@ -70,10 +79,11 @@ namespace MailClient
 				return form;
 			}
 			FormStarter formStarter = new FormStarter(type, parameters);
-			// Polls until the new thread has built the form. If Type.GetType or the constructor
-			// fails, that thread dies and this loop never ends.
-			while(formStarter.form == null)
+			// Polls until the new thread has built the form, or failed to.
+			while(formStarter.form == null && formStarter.error == null)
 				Thread.Sleep(100);
+			if(formStarter.error != null)
+				throw new TargetInvocationException("Could not create " + formClass + ".", formStarter.error);
 			return formStarter.form;
 		}
 		
@@ -85,6 +95,9 @@ namespace MailClient
 		
 		/// <summary> The form object of the form we are to instantiate. </summary>
 		private Form form;
+		
+		/// <summary> Why the form could not be made, if it could not. </summary>
+		private Exception error;
 		
 		/// <summary> Any parameters for the constructor of the form object. </summary>
 		private object[] parameters;

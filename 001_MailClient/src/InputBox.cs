@@ -147,12 +147,13 @@ namespace MailClient
 		/// </summary>
 		public static string Show (string prompt) {
 
-			InputBox ib = new InputBox ();
-			ib.label.Text = prompt;
-			ib.ShowDialog ();
-			if (ib.cancelled == false)
-				return ib.text.Text;
-			return null;
+			using (InputBox ib = new InputBox ()) {
+				ib.label.Text = prompt;
+				ib.ShowDialog ();
+				if (ib.cancelled == false)
+					return ib.text.Text;
+				return null;
+			}
 		}
 		#endregion
 

@@ -6,7 +6,7 @@ namespace MailClient {
 
 		private string errorString;
 
-		public MailDirException (string s) {
+		public MailDirException (string s) : base (s) {
 			errorString = s;
 		}
 

@@ -39,7 +39,13 @@ namespace MailClient
         {
 			if (messageFilePath != null)
 			{
-				Image image = Image.FromFile(messageFilePath.Replace('\\', Path.DirectorySeparatorChar));
+				// The image is copied out of the file, so the file is not held, and the image shown
+				// before is disposed of.
+				Image image;
+				using (Image fileImage = Image.FromFile(messageFilePath.Replace('\\', Path.DirectorySeparatorChar)))
+					image = new Bitmap(fileImage);
+				if (pictureBox.Image != null)
+					pictureBox.Image.Dispose();
 				pictureBox.Image = image;
 			}
 			else
@@ -56,7 +62,8 @@ namespace MailClient
 			{
 				items[i] = new ListViewItem();
 				Header.Field.Attribute a = attachments[i].EmailHeader.GetFieldAttribute("Content-Disposition", "filename");
-				items[i].Text = a.GetValue();
+				// An attachment whose disposition names no file is listed without a name.
+				items[i].Text = a != null ? a.GetValue() : "";
 				items[i].Tag = attachments[i];
 			}
 			return items;
@@ -88,16 +95,18 @@ namespace MailClient
 					string[] replyFields = new string[2];
 					replyFields = match.Groups[1].Value.Split(REPLY_REGEX_CHAR);
 
-					string fullValue = header.GetFieldValue(replyFields[0]);
+					string fullValue = header.GetFieldValue(replyFields[0]) ?? "";
 					Regex userRegex = new Regex(replyFields[1]);
 					s = userRegex.Match(fullValue).Groups[1].Value;
 				}
 				else
 				{
-					s = header.GetFieldValue(match.Groups[1].Value);
+					s = header.GetFieldValue(match.Groups[1].Value) ?? "";
 				}
 				replyText = replyText.Insert(match.Index, s);
-				match = regex.Match(replyText);
+				// The search goes on after the inserted value, so a '$' in it is not taken for a
+				// field.
+				match = regex.Match(replyText, match.Index + s.Length);
 			}
 
 			richTextBox.Text = replyText + richTextBox.Text;
@@ -229,7 +238,7 @@ namespace MailClient
 	{
 		private string errorString;
 		
-		public MessageException(string s)
+		public MessageException(string s) : base(s)
 		{
 			errorString = s;
 		}

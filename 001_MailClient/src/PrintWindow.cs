@@ -139,7 +139,9 @@ namespace MailClient
 		private void DrawWord( Graphics graphics, Font font, Color color,string word ) {
 			SizeF wordSize = graphics.MeasureString( currentWord, font );
 
-			graphics.DrawString( this.currentWord, font, new SolidBrush(color), this.xPos, this.yPos );
+			using ( SolidBrush brush = new SolidBrush( color ) ) {
+				graphics.DrawString( this.currentWord, font, brush, this.xPos, this.yPos );
+			}
 			// The measured width includes some padding, so 6 is taken off; then half the font
 			// height is added as the gap between words.
 			xPos += (int) wordSize.Width - 6;    // 6 is the space existing between each letter.
@@ -204,7 +206,9 @@ namespace MailClient
 					else if ( action[ind] == 'l' ) {
 						LineBreak( richTextBox.SelectionFont );
 						if ( yPos > paperHeight - pageSetupDialog.PageSettings.Margins.Bottom ) {
-							richTextBoxPosition = i;
+							// After a word was drawn, this character is done, and the next page
+							// starts after it.
+							richTextBoxPosition = ind > 0 ? i + 1 : i;
 							return;
 						}
 					}

@@ -173,7 +173,10 @@ namespace MailClient
 
 		private void SearchWindow_Load(object sender, EventArgs e)
 		{
-		
+			// The search starts on the first field and "contains", so OK always has a field and a
+			// mode.
+			field.SelectedIndex = 0;
+			contains.SelectedIndex = 0;
 		}
 
 		private void Search(int columnIndex, bool fieldContains, 

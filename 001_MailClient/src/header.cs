@@ -14,10 +14,10 @@ namespace MailClient
 		{
 			/// <summary>
 			/// The name is everything before the first colon, and the value starts after the
-			/// whitespace that follows it. "Subject:x", with no whitespace after the colon, does
-			/// not match.
+			/// whitespace that follows it, if any: "Subject:x" gives "x", and "Subject:" an empty
+			/// value.
 			/// </summary>
-			private Regex regex = new Regex(@"([^:]+):\s+(.*)");
+			private Regex regex = new Regex(@"([^:]+):\s*(.*)");
 			private string name = "";
 			private string value = "";
 			private ArrayList attributes = new ArrayList();
