@@ -22,7 +22,7 @@ namespace MailClient
 			private string field;
 			private string regEx;
 			private string actionName;
-			private string[] actionArgs = new string[0];
+			private string[] actionArgs;
 
 			public Rule(string[] args)
 			{
@@ -139,7 +139,7 @@ namespace MailClient
 		{
 			private string errorString;
   
-			public RulesException(string s)
+			public RulesException(string s) : base(s)
 			{
 				errorString = s;
 			}
