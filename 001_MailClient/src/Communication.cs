@@ -36,18 +36,22 @@ namespace MailClient
 			{
 				// Retrieve the socket from the async object
 				TcpClient client = (TcpClient)ar.AsyncState;
-				// Complete the connection. EndConnect throws when the connect was refused or the
-				// client was closed after a timeout, so the field is replaced only by a connected
-				// client.
-				client.EndConnect(ar);
-				tcpClient = client;
+				// The field is replaced only here, by a connected client, so a refused connect, or
+				// one closed after a timeout (its socket is gone), leaves the previous client in
+				// place.
+				if(client.Client != null && client.Connected)
+				{
+					// Complete the connection.
+					client.EndConnect(ar);
+					tcpClient = client;
+				}
 			}
 			catch(Exception e)
 			{
 				messageListener.Message(e.Message);
 			}
-			// Signalled after EndConnect, whether it succeeded or not, so a waiting
-			// ConnectWithTimeout sees a completed connection, and a refused one ends the wait at once.
+			// Signalled after EndConnect, so a waiting ConnectWithTimeout sees a completed
+			// connection, and also when the connect failed, so a refused one ends the wait at once.
 			allDone.Set();
 		}
 		
