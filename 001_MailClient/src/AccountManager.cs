@@ -69,9 +69,7 @@ namespace MailClient {
 				// An empty inbox line falls back to the Inbox under maildir in the accounts
 				// folder.
 				if (inboxFolderPath.Length == 0) {
-					inboxFolderPath = accountsFolderPath
-					                  + Path.DirectorySeparatorChar + "maildir"
-					                  + Path.DirectorySeparatorChar + "Inbox";
+					inboxFolderPath = DefaultInboxFolderPath;
 				}
 				if (data[7].Length > 0) {
 					value = int.Parse (data[7]);
@@ -84,6 +82,17 @@ namespace MailClient {
 
 			#region Instance Methods
 
+			/// <summary>
+			/// The Inbox under maildir in the accounts folder, used when the inbox line is empty.
+			/// </summary>
+			private string DefaultInboxFolderPath {
+				get {
+					return accountsFolderPath
+					       + Path.DirectorySeparatorChar + "maildir"
+					       + Path.DirectorySeparatorChar + "Inbox";
+				}
+			}
+
 			public override string ToString () {
 				int value = 0;
 				if (deleteMailFromServer) {
@@ -94,16 +103,13 @@ namespace MailClient {
 				}
 				// The default inbox path is written as an empty line, as it was read, and any other
 				// inbox path as it is.
-				string defaultInboxFolderPath = accountsFolderPath
-				                  + Path.DirectorySeparatorChar + "maildir"
-				                  + Path.DirectorySeparatorChar + "Inbox";
 				return accountName + CRLF +
 				       outgoingServerName + CRLF +
 				       fromName + CRLF +
 				       incomingServerName + CRLF +
 				       username + CRLF +
 				       Base.codecs.EncodePasswordString (password)
-				       + CRLF + (inboxFolderPath == defaultInboxFolderPath ? "" : inboxFolderPath)
+				       + CRLF + (inboxFolderPath == DefaultInboxFolderPath ? "" : inboxFolderPath)
 				       + CRLF + value + CRLF;
 			}
 			#endregion
