@@ -302,8 +302,7 @@ namespace MailClient
 			{
 				if (addressList.SelectedItems.Count > 0)
 				{
-					SendMailWindow smw = (SendMailWindow)originatingWindow;
-					smw.SetToText(addressList.SelectedItems[0].SubItems[1].Text);
+					((SendMailWindow)originatingWindow).SetToText(addressList.SelectedItems[0].SubItems[1].Text);
 				}
 			}
 			Close();

@@ -320,13 +320,11 @@ namespace MailClient
 		{
 			if (control is TextBox)
 			{
-				System.Windows.Forms.TextBox temp = (System.Windows.Forms.TextBox)control;
-				temp.Cut();
+				((TextBox)control).Cut();
 			}
 			else if (control is RichTextBox)
 			{
-				System.Windows.Forms.RichTextBox temp = (System.Windows.Forms.RichTextBox)control;
-				temp.Cut();
+				((RichTextBox)control).Cut();
 			}
 		}
 
@@ -334,13 +332,11 @@ namespace MailClient
 		{
 			if (control is TextBox)
 			{
-				System.Windows.Forms.TextBox temp = (System.Windows.Forms.TextBox)control;
-				temp.Copy();
+				((TextBox)control).Copy();
 			}
 			else if (control is RichTextBox)
 			{
-				System.Windows.Forms.RichTextBox temp = (System.Windows.Forms.RichTextBox)control;
-				temp.Copy();
+				((RichTextBox)control).Copy();
 			}
 		}
 
@@ -348,13 +344,11 @@ namespace MailClient
 		{
 			if (control is TextBox)
 			{
-				System.Windows.Forms.TextBox temp = (System.Windows.Forms.TextBox)control;
-				temp.Paste();
+				((TextBox)control).Paste();
 			}
 			else if (control is RichTextBox)
 			{
-				System.Windows.Forms.RichTextBox temp = (System.Windows.Forms.RichTextBox)control;
-				temp.Paste();
+				((RichTextBox)control).Paste();
 			}
 		}
 
@@ -362,13 +356,11 @@ namespace MailClient
 		{
 			if (control is TextBox)
 			{
-				System.Windows.Forms.TextBox temp = (System.Windows.Forms.TextBox)control;
-				temp.SelectAll();
+				((TextBox)control).SelectAll();
 			}
 			else if (control is RichTextBox)
 			{
-				System.Windows.Forms.RichTextBox temp = (System.Windows.Forms.RichTextBox)control;
-				temp.SelectAll();
+				((RichTextBox)control).SelectAll();
 			}
 		}
 

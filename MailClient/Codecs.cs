@@ -236,8 +236,6 @@ namespace MailClient
 				inReader = new StreamReader(sourceFilePath);
 				outWriter = new StreamWriter(destFilePath);
 
-				UTF8Encoding utf8 = new UTF8Encoding();
-
 				string line;
 				while ((line = inReader.ReadLine()) != null)
 				{

@@ -55,7 +55,7 @@ namespace MailClient
 			else
 			{
 				body = new SinglePartBody();
-				((SinglePartBody)body).Parse(filePath);
+				body.Parse(filePath);
 			}
 		}
 		
@@ -422,8 +422,6 @@ namespace MailClient
 
 		public static string GetEmailNameOnly(string originalText)
 		{
-			int at = originalText.IndexOf('@');
-			int lt = originalText.IndexOf('<');
 			string[] array = originalText.Split(' ');
 			if(array.Length > 1 && array[0].IndexOf('@') != -1)
 			{

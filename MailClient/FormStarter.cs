@@ -34,7 +34,7 @@ namespace MailClient
 					paramTypes[i] = parameters[i].GetType();
 				}
 				// Get the constructor based upon the parameter types and create an instance
-				ConstructorInfo ctor = (ConstructorInfo)type.GetConstructor(paramTypes);
+				ConstructorInfo ctor = type.GetConstructor(paramTypes);
 				form = (Form)ctor.Invoke(parameters);
 			}
 			catch(Exception e)

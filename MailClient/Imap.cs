@@ -1,5 +1,4 @@
 using System;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Collections;
 
@@ -71,8 +70,6 @@ namespace MailClient
 		/// <summary> Downloads a message from the Imap server to the specificied file path.</summary>
 		public override void DownloadMessage(string filePath, int index, bool onlyRetrieveHeaders)
 		{
-			NetworkStream stream = tcpClient.GetStream();
-			
 			// Download one message and save it as filename in current directory
 			string response;
 			if(onlyRetrieveHeaders)

@@ -92,8 +92,7 @@ namespace MailClient
 				string s;
 				if (match.Groups[1].Value.IndexOf(REPLY_REGEX_CHAR) != -1)
 				{
-					string[] replyFields = new string[2];
-					replyFields = match.Groups[1].Value.Split(REPLY_REGEX_CHAR);
+					string[] replyFields = match.Groups[1].Value.Split(REPLY_REGEX_CHAR);
 
 					string fullValue = header.GetFieldValue(replyFields[0]) ?? "";
 					Regex userRegex = new Regex(replyFields[1]);

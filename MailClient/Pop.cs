@@ -1,5 +1,4 @@
 using System;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -34,11 +33,10 @@ namespace MailClient
 		
 		public override void DownloadMessage(string filePath, int index, bool onlyRetrieveHeaders)
 		{
-			NetworkStream stream = tcpClient.GetStream();
 			string response = "";
 			if (onlyRetrieveHeaders)
 			{
-				response = SendToServer("TOP " + index.ToString() + " " +  + TOP_LINES + CRLF, standardError);
+				response = SendToServer("TOP " + index.ToString() + " " + TOP_LINES + CRLF, standardError);
 			}
 			else
 			{

@@ -91,8 +91,7 @@ namespace MailClient
 		private void ShowFile( string filePath ) {
 			lock ( this ) {
 				Email email = new Email( filePath );
-				Email textEmail;
-				textEmail = email.FindFirstMessage( "text/plain" );
+				Email textEmail = email.FindFirstMessage( "text/plain" );
 				if ( textEmail != null ) {
 					string header = email.EmailHeader.GetField( "From" ).ToString() + "\r\n" +
 						email.EmailHeader.GetField( "To" ).ToString() + "\r\n" +
