@@ -62,7 +62,7 @@ namespace MailClient {
 				username = data[4];
 				// An empty password line leaves the password empty without decoding.
 				if (data[5].Length > 0) {
-					password = DecodePassWordString
+					password = DecodePasswordString
 					           (data[5]);
 				}
 				inboxFolderPath = data[6];
@@ -265,7 +265,7 @@ namespace MailClient {
 			return result;
 		}
 
-		public static string DecodePassWordString (string encoded) {
+		public static string DecodePasswordString (string encoded) {
 			string result = "";
 			if (useBlowfishDecryption) {
 				// Without that library, old-format passwords decode to an empty string.

@@ -11,7 +11,7 @@ namespace MailClient
 		/// block of Column=Value lines for each entry, each block ended by a blank line. An old
 		/// address book file is first copied to the new name.
 		/// </summary>
-		private ListViewItem[] Deserialize(ColumnHeader[] nColumnHeaders)
+		private ListViewItem[] Deserialize(ColumnHeader[] columnHeaders)
 		{
 			string addressBookFilePath = Base.basePath + "\\" + NEW_ADDRESS_BOOK_FILENAME;
 			string oldAddressBookFilePath = Base.basePath + "\\" + OLD_ADDRESS_BOOK_FILENAME;
@@ -45,7 +45,7 @@ namespace MailClient
 							item = new ListViewItem();
 						}
 						int separator = line.IndexOf('=');
-						int index = separator > 0 ? GetColumnIndex(nColumnHeaders, line.Substring(0, separator)) : -1;
+						int index = separator > 0 ? GetColumnIndex(columnHeaders, line.Substring(0, separator)) : -1;
 						if (index != -1)
 						{
 							SetListViewItemText(item, index, line.Substring(separator + 1));

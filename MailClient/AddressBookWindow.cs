@@ -21,7 +21,7 @@ namespace MailClient
 		private ListView addressList;
 		private Button sendTo;
 		private Form originatingWindow;
-		private ColumnHeader[] nColumnHeaders;
+		private ColumnHeader[] columnHeaders;
 		private MainMenu mainMenu1;
 		private MenuItem menuItem1;
 		private MenuItem menuItem5;
@@ -193,7 +193,7 @@ namespace MailClient
 		#endregion
 		public static ColumnHeader[] CreateColumnHeaders ()
 		{
-			ColumnHeader[] v = new ColumnHeader[ENTRIES_PER_ITEM] {
+			ColumnHeader[] columnHeaders = new ColumnHeader[ENTRIES_PER_ITEM] {
 				         						new ColumnHeader(), 
 												new ColumnHeader(), 
 												new ColumnHeader(), 
@@ -202,26 +202,26 @@ namespace MailClient
 												new ColumnHeader(),
 												new ColumnHeader(), 
 												new ColumnHeader()};
-            v[0].Text = "Name";
-            v[1].Text = "Email Address";
-            v[2].Text = "Phone";
-            v[3].Text = "Mobile";
-            v[4].Text = "Fax";
-            v[5].Text = "Home Address";
-            v[6].Text = "Other";
-            v[7].Text = "Date of Birth";
+            columnHeaders[0].Text = "Name";
+            columnHeaders[1].Text = "Email Address";
+            columnHeaders[2].Text = "Phone";
+            columnHeaders[3].Text = "Mobile";
+            columnHeaders[4].Text = "Fax";
+            columnHeaders[5].Text = "Home Address";
+            columnHeaders[6].Text = "Other";
+            columnHeaders[7].Text = "Date of Birth";
             
-			return v;
+			return columnHeaders;
 		}
 		
 		private void AddressBookWindow_Load(object sender, System.EventArgs e)
 		{
 			try
 			{
-				nColumnHeaders = CreateColumnHeaders();
-				addressList.Columns.AddRange(nColumnHeaders);
+				columnHeaders = CreateColumnHeaders();
+				addressList.Columns.AddRange(columnHeaders);
 				
-				addressList.Items.AddRange(Deserialize(nColumnHeaders));
+				addressList.Items.AddRange(Deserialize(columnHeaders));
 			}
 			catch (Exception exc)
 			{
@@ -229,9 +229,9 @@ namespace MailClient
 			}
 		}
 		
-		private static int GetColumnIndex (ColumnHeader[] nColumnHeaders, string text)
+		private static int GetColumnIndex (ColumnHeader[] columnHeaders, string text)
 		{
-			foreach (ColumnHeader c in nColumnHeaders)
+			foreach (ColumnHeader c in columnHeaders)
 			{
 				if (c.Text == text)
 				{
@@ -262,25 +262,25 @@ namespace MailClient
 			listViewItem.SubItems[index].Text = text;
 		}
 		
-		public static void Serialize (ListViewItem[] nListViewItems, ColumnHeader[] nColumnHeaders)
+		public static void Serialize (ListViewItem[] listViewItems, ColumnHeader[] columnHeaders)
 		{
 			string addressBookFilePath = Base.basePath + "\\" + NEW_ADDRESS_BOOK_FILENAME;
 			string tempFile = Base.GetTempFilePath();
-			StreamWriter temp = new StreamWriter(tempFile);
+			StreamWriter writer = new StreamWriter(tempFile);
 			try
 			{
-				foreach (ListViewItem l in nListViewItems)
+				foreach (ListViewItem l in listViewItems)
 				{
-					for (int i = 0; i < nColumnHeaders.Length; i++)
+					for (int i = 0; i < columnHeaders.Length; i++)
 					{
-						temp.WriteLine(nColumnHeaders[i].Text + "=" + GetListViewItemText(l, i));
+						writer.WriteLine(columnHeaders[i].Text + "=" + GetListViewItemText(l, i));
 					}
-					temp.WriteLine();
+					writer.WriteLine();
 				}
 			}
 			finally
 			{
-				temp.Close();
+				writer.Close();
 			}
 			Base.codecs.EncryptFile(tempFile, addressBookFilePath);
 			File.Delete(tempFile);
@@ -292,7 +292,7 @@ namespace MailClient
 			{
 				ListViewItem[] addresses = new ListViewItem[addressList.Items.Count];
 				addressList.Items.CopyTo(addresses, 0);
-				Serialize(addresses, this.nColumnHeaders);
+				Serialize(addresses, this.columnHeaders);
 			}
 			catch(Exception exc)
 			{
@@ -310,9 +310,9 @@ namespace MailClient
 		
 		private void AddNewClick(object sender, System.EventArgs e)
 		{
-			string[] s = new string[ENTRIES_PER_ITEM];
-            s[0] = "none";
-			addressList.Items.Add(new ListViewItem(s));
+			string[] texts = new string[ENTRIES_PER_ITEM];
+            texts[0] = "none";
+			addressList.Items.Add(new ListViewItem(texts));
 		}
 		
 		private ListViewItem GetSelectedItem ()
@@ -374,17 +374,17 @@ namespace MailClient
 			}
 			BinaryFormatter binFormat = new BinaryFormatter();
 			binFormat.Binder = new AddressBookBinder();
-			ListViewItem[] nListViewItems;
+			ListViewItem[] listViewItems;
 			FileStream listFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 			try
 			{
-				nListViewItems = (ListViewItem[])binFormat.Deserialize(listFile);
+				listViewItems = (ListViewItem[])binFormat.Deserialize(listFile);
 			}
 			finally
 			{
 				listFile.Close();
 			}
-			addressList.Items.AddRange(nListViewItems);
+			addressList.Items.AddRange(listViewItems);
 		}
 
 		// Only the types that make up a stored list of address entries may be read.

@@ -128,8 +128,8 @@ namespace MailClient
 				string line;
 				while ((line = inReader.ReadLine()) != null)
 				{
-					Byte[] decodedBase64String = Convert.FromBase64String(line);
-					outWriter.BaseStream.Write(decodedBase64String, 0, decodedBase64String.Length);
+					Byte[] decodedBytes = Convert.FromBase64String(line);
+					outWriter.BaseStream.Write(decodedBytes, 0, decodedBytes.Length);
 				}
 			}
 			finally
@@ -240,7 +240,7 @@ namespace MailClient
 				while ((line = inReader.ReadLine()) != null)
 				{
 					// Allocate memory for decoded data
-					Byte[] decodedQuotedPrintableString = new Byte[line.Length];
+					Byte[] decodedBytes = new Byte[line.Length];
 					int byteCounter = 0;
 
 					// Decode line
@@ -255,7 +255,7 @@ namespace MailClient
 							string hexByte = GetStringFromHexCode(hexCodeBuffer.Substring(1));
 							if(hexByte.Length > 0)
 							{
-								decodedQuotedPrintableString[byteCounter] = (byte)hexByte[0];
+								decodedBytes[byteCounter] = (byte)hexByte[0];
 								byteCounter++;
 							}
 
@@ -273,7 +273,7 @@ namespace MailClient
 						}
 						else
 						{
-							decodedQuotedPrintableString[byteCounter] += (byte)line[i];
+							decodedBytes[byteCounter] += (byte)line[i];
 							byteCounter++;
 						}
 					}
@@ -284,12 +284,12 @@ namespace MailClient
 						string hexByte = GetStringFromHexCode(hexCodeBuffer.Substring(1));
 						if(hexByte.Length > 0)
 						{
-							decodedQuotedPrintableString[byteCounter] = (byte)hexByte[0];
+							decodedBytes[byteCounter] = (byte)hexByte[0];
 							byteCounter++;
 						}
 					}
 
-					outWriter.BaseStream.Write(decodedQuotedPrintableString, 0, byteCounter);
+					outWriter.BaseStream.Write(decodedBytes, 0, byteCounter);
 					if (!line.EndsWith("="))
 					{
 						outWriter.BaseStream.WriteByte(13);
@@ -318,12 +318,12 @@ namespace MailClient
 			try
 			{
 				int bytesRead = 0;
-				Byte[] encodedString = new Byte[SEVEN_BIT_ENCODING_UNIT];
-				while ((bytesRead = inReader.Read(encodedString, 0, SEVEN_BIT_ENCODING_UNIT)) != 0)
+				Byte[] buffer = new Byte[SEVEN_BIT_ENCODING_UNIT];
+				while ((bytesRead = inReader.Read(buffer, 0, SEVEN_BIT_ENCODING_UNIT)) != 0)
 				{
 					for (int i = 0; i < bytesRead; i++)
 					{
-						if (encodedString[i] > SEVEN_BIT_MAX_CHAR)
+						if (buffer[i] > SEVEN_BIT_MAX_CHAR)
 						{
 							isCompatible = false;
 						}
@@ -532,17 +532,17 @@ namespace MailClient
                 outWriter = new FileStream(destFilePath, FileMode.Create, FileAccess.Write);
 
                 // Initialise cryptostream and set to Read
-                CryptoStream cryptoStreamEncryptor = new CryptoStream(inReader, rijndaelDecryptor, CryptoStreamMode.Read);
+                CryptoStream cryptoStreamDecryptor = new CryptoStream(inReader, rijndaelDecryptor, CryptoStreamMode.Read);
 
                 int bytesRead = 0;
                 Byte[] unencryptedBytes = new Byte[RIJNDAEL_ENCODING_UNIT];
 
-                while ((bytesRead = cryptoStreamEncryptor.Read(unencryptedBytes, 0, RIJNDAEL_ENCODING_UNIT)) != 0)
+                while ((bytesRead = cryptoStreamDecryptor.Read(unencryptedBytes, 0, RIJNDAEL_ENCODING_UNIT)) != 0)
                 {
                     outWriter.Write(unencryptedBytes, 0, bytesRead);
                 }
 
-                cryptoStreamEncryptor.Close();
+                cryptoStreamDecryptor.Close();
             }
             finally
             {

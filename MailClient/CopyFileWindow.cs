@@ -19,12 +19,12 @@ namespace MailClient
 		private string[] filePaths;
 		private bool isMoveWindow;
 
-		public CopyFileWindow(string[] files, bool m)
+		public CopyFileWindow(string[] files, bool move)
 		{
 			InitializeComponent();
 			
 			CenterToScreen();
-			isMoveWindow = m;
+			isMoveWindow = move;
 			filePaths = files;
 		}
 

@@ -360,7 +360,7 @@ namespace MailClient
 			StreamReader reader = null;
 			StreamWriter writer = null;
 			string line;
-			bool retn = false;
+			bool fieldFound = false;
 			try
 			{
 				reader = new StreamReader(filePath);
@@ -370,7 +370,7 @@ namespace MailClient
 				{
 					if(line.StartsWith(fieldPrefix))
 					{
-						retn = true;
+						fieldFound = true;
 						if(stripAll)
 						continue;
 						else break;
@@ -395,7 +395,7 @@ namespace MailClient
 				}
 			}
 			File.Copy(tempFilePath, filePath, true);
-			return retn;
+			return fieldFound;
 		}
 
 		public static bool IsEmailAddressValid(string address)

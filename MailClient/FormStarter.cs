@@ -9,10 +9,10 @@ namespace MailClient
 	class FormStarter
 	{
 		/// <summary>  Creates a new Thread that returns a new instance of a Form class. </summary>
-		public FormStarter(Type t, object[] p)
+		public FormStarter(Type type, object[] parameters)
 		{
-			type = t;
-			parameters = p;
+			this.type = type;
+			this.parameters = parameters;
 			Thread thread = new Thread( new ThreadStart(Run));
 			// Windows Forms needs a single-threaded apartment for the form's thread.
 			thread.SetApartmentState(ApartmentState.STA);

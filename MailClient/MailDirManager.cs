@@ -88,12 +88,12 @@ namespace MailClient {
 			return rootFolderPath;
 		}
 
-		public void SetListView (ListView l) {
-			listView = l;
+		public void SetListView (ListView listView) {
+			this.listView = listView;
 		}
 
-		public void SetTreeView (TreeView t) {
-			treeView = t;
+		public void SetTreeView (TreeView treeView) {
+			this.treeView = treeView;
 		}
 
 		public void InvalidateFolder (string folderPath) {
@@ -471,14 +471,14 @@ namespace MailClient {
 		public int HighestIndexInFolder (string folderPath) {
 			lock (this) {
 				int count = CountFiles (folderPath);
-				int results = 0;
+				int highestIndex = 0;
 				int filesFound = 0;
 				while (filesFound < count) {
-					results ++;
-					if (File.Exists (folderPath + Path.DirectorySeparatorChar + "mm" + results.ToString () + ".eml"))
+					highestIndex ++;
+					if (File.Exists (folderPath + Path.DirectorySeparatorChar + "mm" + highestIndex.ToString () + ".eml"))
 						filesFound ++;
 				}
-				return results;
+				return highestIndex;
 			}
 		}
 

@@ -18,9 +18,9 @@ namespace MailClient
 		
 		private int uid;
 		
-		public MessageManager (int u)
+		public MessageManager (int uid)
 		{
-			uid = u;
+			this.uid = uid;
 		}
 		
         public void ShowMessage(RichTextBox richTextBox, string emailFilePath, string messageFilePath)
@@ -89,23 +89,23 @@ namespace MailClient
 			while (match.Success)
 			{
 				replyText = replyText.Remove(match.Index, match.Length);
-				string s;
+				string value;
 				if (match.Groups[1].Value.IndexOf(REPLY_REGEX_CHAR) != -1)
 				{
 					string[] replyFields = match.Groups[1].Value.Split(REPLY_REGEX_CHAR);
 
 					string fullValue = header.GetFieldValue(replyFields[0]) ?? "";
 					Regex userRegex = new Regex(replyFields[1]);
-					s = userRegex.Match(fullValue).Groups[1].Value;
+					value = userRegex.Match(fullValue).Groups[1].Value;
 				}
 				else
 				{
-					s = header.GetFieldValue(match.Groups[1].Value) ?? "";
+					value = header.GetFieldValue(match.Groups[1].Value) ?? "";
 				}
-				replyText = replyText.Insert(match.Index, s);
+				replyText = replyText.Insert(match.Index, value);
 				// The search goes on after the inserted value, so a '$' in it is not taken for a
 				// field.
-				match = regex.Match(replyText, match.Index + s.Length);
+				match = regex.Match(replyText, match.Index + value.Length);
 			}
 
 			richTextBox.Text = replyText + richTextBox.Text;

@@ -99,12 +99,12 @@ namespace MailClient
 						email.EmailHeader.GetField( "Date" ).ToString();
 					messageManager.ShowMessage( richTextBox, textEmail.DecodeToFile() );
 
-					string temp = richTextBox.Text;
+					string messageText = richTextBox.Text;
 					richTextBox.Text = "";
 					richTextBox.SelectionFont = new Font( Base.config.printerFont, FontStyle.Bold );
 					richTextBox.AppendText( header + "\r\n\r\n" );
 					richTextBox.SelectionFont = Base.config.printerFont;
-					richTextBox.AppendText( temp );
+					richTextBox.AppendText( messageText );
 				}
 				else {
 					Base.MessageNotification.Message( "The email does not appear to contain the requested type of message." );

@@ -195,9 +195,9 @@ namespace MailClient
 			try
 			{
 				Base.mailDirManager.AddFolder(folderPath);
-				foreach(string unqiueIdentifier in files)
+				foreach(string filePath in files)
 				{
-					Base.mailDirManager.AddFile(folderPath, unqiueIdentifier);
+					Base.mailDirManager.AddFile(folderPath, filePath);
 					++found;
 				}
 			}
