@@ -25,12 +25,9 @@ namespace MailClient
 			logoutString = uid + " CLOSE\r\n";
 			
 			// Assign values to all inherited variables
-			base.port = port;
-			base.protocol = protocol;
+			base.port = PORT;
+			base.protocol = PROTOCOL;
 			this.terminationCriterion = new Regex("^"+uid);
-			// Also kept in a private field that hides the base one, so both copies must stay
-			// equal.
-			base.standardError = standardError;
 		}
 		
 		/// <summary> Gets all of the folder names on the IMAP server. </summary>
@@ -180,9 +177,6 @@ namespace MailClient
 			throw new ProtocolException("The method or operation is not implemented.");
 		}
 		
-		/// <summary> The string that precedes all serverside errors. </summary>
-		private string standardError;
-		
 		/// <summary> The string used to log out of the server. </summary>
 		private string logoutString;
 		
@@ -193,9 +187,9 @@ namespace MailClient
 		private const int MAX_UID = 999;
 		
 		/// <summary> Well known port number for IMAP. </summary>
-		private const int port = 143;
+		private const int PORT = 143;
 		
 		/// <summary> The name of the message protocol. </summary>
-		private const string protocol = "IMAP";
+		private const string PROTOCOL = "IMAP";
 	}
 }

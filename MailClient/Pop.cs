@@ -6,10 +6,10 @@ namespace MailClient
 {
 	public class Pop : Communication
 	{
-		private const string protocol = "POP3";
+		private const string PROTOCOL = "POP3";
 		private const int MAX_UID = 999;
-		private const int port = 110;
-		private const string standardError = "-ERR";
+		private const int PORT = 110;
+		private const string STANDARD_ERROR = "-ERR";
 		private const string listString = "LIST\r\n";
 		private const string logoutString = "QUIT\r\n";
 		private const int TOP_LINES = 32;
@@ -20,10 +20,10 @@ namespace MailClient
 			this.messageListener = messageListener;
 			Random rand = new Random();
 			this.uid = rand.Next(MAX_UID).ToString();
-			base.port = Pop.port;
-			base.protocol = Pop.protocol;
+			base.port = PORT;
+			base.protocol = PROTOCOL;
 			terminationCriterion = new Regex("\r\n$");
-			base.standardError = Pop.standardError;
+			base.standardError = STANDARD_ERROR;
 		}
 		
 		public override void DeleteMessage(int index)

@@ -8,10 +8,10 @@ namespace MailClient
 	public class Smtp : Communication
 	{
 		private const string logoutString = "QUIT\r\n";
-		private const string standardError = "5";
-		private const string protocol = "SMTP";
+		private const string STANDARD_ERROR = "5";
+		private const string PROTOCOL = "SMTP";
 		private const int MAX_UID = 999;
-		private const int port = 25;
+		private const int PORT = 25;
 		private string uid;
 		private bool useAuth = true;
 
@@ -26,10 +26,10 @@ namespace MailClient
 			this.messageListener = messageListener;
 			Random random = new Random();
 			uid = random.Next(MAX_UID).ToString();
-			base.port = port;
-			base.protocol = protocol;
+			base.port = PORT;
+			base.protocol = PROTOCOL;
 			terminationCriterion = new Regex("\r\n$");
-			base.standardError = standardError;
+			base.standardError = STANDARD_ERROR;
 		}
 
 		private static string StripLineBreaks(string value)
