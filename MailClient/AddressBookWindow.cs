@@ -366,7 +366,7 @@ namespace MailClient
 		
 		private void DeserializeClick(object sender, EventArgs e)
 		{
-			string filePath = Base.basePath + @"\ab.dat";
+			string filePath = Base.basePath + @"\" + Base.ADDRESS_BOOK_FILE;
 			if (!File.Exists(filePath))
 			{
 				Base.MessageNotification.Message("Could not find " + filePath + ".");

@@ -170,7 +170,7 @@ namespace MailClient
 						// false throws rather than replace an existing file, and that exception is
 						// not caught here.
 						int id = ((MailDirManager)mailDirManager).HighestIndexInFolder(tempDirPath) + 1;
-						string newFilePath = tempDirPath + @"\mm" + id + FILE_SUFFIX;
+						string newFilePath = tempDirPath + @"\" + FILE_PREFIX + id + FILE_SUFFIX;
 						File.Copy(filePath, newFilePath, false);
 						startInTempDir = true;
 					}

@@ -12,7 +12,7 @@ namespace MailClient
 	public class Config
 	{
 		/// <summary> The path of the default file in which to save the Config object. </summary>
-		private static string configFilePath = Base.basePath + @"\config.dat";
+		private static string configFilePath = Base.basePath + @"\" + FILENAME;
 		
 		/// <summary> Name of the default config file. </summary>
 		private const string FILENAME ="config.dat";

@@ -29,7 +29,7 @@ namespace MailClient
 			}
 			else
 			{
-				localPath = Base.mailDirPath + "\\inbox";
+				localPath = Base.mailDirPath + "\\" + Base.INBOX;
 			}
             try
 			{
@@ -65,7 +65,7 @@ namespace MailClient
 				{
 					for (int i = initialCount; i < initialCount + totalDownloaded; i++)
 					{
-						string filePath = Base.mailDirPath + @"\inbox\mm" + i + ".eml";
+						string filePath = Base.mailDirPath + @"\" + Base.INBOX + @"\" + Base.FILE_PREFIX + i + Base.FILE_SUFFIX;
 						rules.Apply(filePath);
 					}
 				}
@@ -79,7 +79,7 @@ namespace MailClient
 		public void Run()
 		{
             StatusWindow statusWindow = (StatusWindow)FormStarter.CreateForm("MailClient.StatusWindow", new object[] {this});
-			int initialCount = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder(Base.mailDirPath + @"\inbox") + 1;
+			int initialCount = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder(Base.mailDirPath + @"\" + Base.INBOX) + 1;
 			int totalDownloaded = 0;
 			int errors = 0;
 

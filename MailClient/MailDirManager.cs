@@ -138,9 +138,9 @@ namespace MailClient {
 				// gained a file.
 				InvalidateFolder (folderPath);
 				string destFilePath = folderPath + Path.DirectorySeparatorChar +
-				                      "mm" +
+				                      Base.FILE_PREFIX +
 				                      (((MailDirManager)Base.mailDirManager).HighestIndexInFolder (folderPath) + 1)+
-				                      ".eml";
+				                      Base.FILE_SUFFIX;
 				File.Copy (filePath, destFilePath, false);
 				if (folderPath == ReceiveMailWindow.currentFolderPath) {
 					AddItem (destFilePath);
@@ -179,7 +179,7 @@ namespace MailClient {
 				if (File.Exists (lvid.filePath)) {
 					if (Base.config.useDeletedItemsFolder) {
 						string parentFolderPath = Path.GetFullPath (rootFolderPath +
-						                                            Path.DirectorySeparatorChar + "deleted items");
+						                                            Path.DirectorySeparatorChar + Base.DELETED_ITEMS);
 						// A message already in the deleted items folder is removed outright
 						// instead of being copied there again.
 						if (Path.GetDirectoryName (lvid.filePath).Equals (parentFolderPath) == false) {
@@ -419,10 +419,10 @@ namespace MailClient {
 				// Skips gaps in the numbering; this loop never ends if files vanish after the
 				// count was taken.
 				while (!File.Exists (folderPath + Path.DirectorySeparatorChar
-				                     + "mm" + fileIndex + ".eml")) {
+				                     + Base.FILE_PREFIX + fileIndex + Base.FILE_SUFFIX)) {
 					fileIndex++;
 				}
-				ListViewItem currentItem = CreateListViewItem (folderPath + Path.DirectorySeparatorChar + "mm" + fileIndex + ".eml", fileIndex);
+				ListViewItem currentItem = CreateListViewItem (folderPath + Path.DirectorySeparatorChar + Base.FILE_PREFIX + fileIndex + Base.FILE_SUFFIX, fileIndex);
 				array[arrayIndex] = currentItem;
 				arrayIndex++;
 				if (arrayIndex == REFRESH_THRESHOLD) {
@@ -445,7 +445,7 @@ namespace MailClient {
 			lock (this) {
 				// Counts only files named mm<number>.eml, the names the other methods look for, so
 				// the cache file and any other name are never counted.
-				result =  Array.FindAll (Directory.GetFiles (folderPath, "mm*.eml"),
+				result =  Array.FindAll (Directory.GetFiles (folderPath, Base.EMAIL_FILE_FILTER),
 				                         f => Regex.IsMatch (f, @"(^|[\\/])mm[1-9][0-9]*\.eml$")).Length;
 			}
 			return result;
@@ -454,7 +454,7 @@ namespace MailClient {
 		public string GetFilePathAt (string folderPath,
 		                             int index) {
 			string[] files = Directory.GetFiles (folderPath,
-			                                     "mm*.eml");
+			                                     Base.EMAIL_FILE_FILTER);
 			// Returns null for an index past the end; order is whatever Directory.GetFiles
 			// returns.
 			if (index < files.Length) {
@@ -475,7 +475,7 @@ namespace MailClient {
 				int filesFound = 0;
 				while (filesFound < count) {
 					highestIndex ++;
-					if (File.Exists (folderPath + Path.DirectorySeparatorChar + "mm" + highestIndex.ToString () + ".eml"))
+					if (File.Exists (folderPath + Path.DirectorySeparatorChar + Base.FILE_PREFIX + highestIndex.ToString () + Base.FILE_SUFFIX))
 						filesFound ++;
 				}
 				return highestIndex;
@@ -489,7 +489,7 @@ namespace MailClient {
 				string results = "";
 				int filesFound = 0;
 				while (filesFound < totalFiles) {
-					string filePath =  folderPath + Path.DirectorySeparatorChar + "mm" + fileIndex + ".eml";
+					string filePath =  folderPath + Path.DirectorySeparatorChar + Base.FILE_PREFIX + fileIndex + Base.FILE_SUFFIX;
 					if (! File.Exists (filePath)) {
 						fileIndex ++;
 						continue;
@@ -582,7 +582,7 @@ namespace MailClient {
 
 		public string GetFilePath (string folderPath, int index) {
 			string[] filePaths = Directory.GetFiles (folderPath,
-			                     "mm*.eml");
+			                     Base.EMAIL_FILE_FILTER);
 			// Throws if the index is out of range, unlike GetFilePathAt.
 			return filePaths[index];
 		}

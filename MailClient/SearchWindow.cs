@@ -188,7 +188,7 @@ namespace MailClient
 			do
 			{
 				index++;
-				folderPath = Base.mailDirPath + "\\search" + index;
+				folderPath = Base.mailDirPath + "\\" + Base.SEARCH_DIR_PREFIX + index;
 			}while(Directory.Exists(folderPath));
 			ArrayList files = owner.SearchListView(columnIndex, 
 				text, fieldContains);

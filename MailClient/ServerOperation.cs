@@ -57,7 +57,7 @@ namespace MailClient
 					}
 					if (communication.Connect(account.incomingServerName))
 					{
-						string folderPath = Base.mailDirPath + @"\inbox";
+						string folderPath = Base.mailDirPath + @"\" + Base.INBOX;
 						communication.Login(account.username, 
 							account.password);
 						foreach(int index in listIndices)

@@ -60,26 +60,26 @@ namespace MailClient
 		private void SendQueued(StatusWindow statusWindow)
 		{
 			int currentFileNo = 1;
-			int numberOfFiles = Base.mailDirManager.CountFiles(Base.mailDirPath + "\\outbox");
+			int numberOfFiles = Base.mailDirManager.CountFiles(Base.mailDirPath + "\\" + Base.OUTBOX);
 			if(numberOfFiles==0)
 			{
 				statusWindow.Message("No messages.");
 				return;
 			}
 			
-			int lastFileNo = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder(Base.mailDirPath + "\\outbox");
+			int lastFileNo = ((MailDirManager)Base.mailDirManager).HighestIndexInFolder(Base.mailDirPath + "\\" + Base.OUTBOX);
 			string queuedFilePath;
 			// The count is taken once; files are found by number, with gaps skipped, so numbering
 			// need not be contiguous.
 			for(int i=0; i<numberOfFiles; i++)
 			{
-				queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
+				queuedFilePath = Base.mailDirPath + "\\" + Base.OUTBOX + "\\" + Base.FILE_PREFIX + currentFileNo + Base.FILE_SUFFIX;
 				// The search stops at the highest number counted, so a file removed after counting
 				// ends the run.
 				while(!File.Exists(queuedFilePath) && currentFileNo <= lastFileNo)
 				{
 					currentFileNo++;
-					queuedFilePath = Base.mailDirPath + "\\outbox\\mm" + currentFileNo + ".eml";
+					queuedFilePath = Base.mailDirPath + "\\" + Base.OUTBOX + "\\" + Base.FILE_PREFIX + currentFileNo + Base.FILE_SUFFIX;
 				}
 				if(!File.Exists(queuedFilePath))
 					break;
@@ -112,7 +112,7 @@ namespace MailClient
 			communication = new Smtp(messageListener);
 			string toAddress = Email.GetEmailAddresses(to);
 			string fromAddress = Email.GetEmailAddresses(from);
-			string sentItemsPath = Base.mailDirPath + "\\" + "sent items";
+			string sentItemsPath = Base.mailDirPath + "\\" + Base.SENT_ITEMS;
 			
 			// The X-DM routing headers are stripped from a copy, so a queued file that fails keeps
 			// them for the next run.
