@@ -1,4 +1,3 @@
-using IxmeDor;
 using Accounts = MailClient.AccountManager;
 using System;
 

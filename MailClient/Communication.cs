@@ -63,18 +63,18 @@ namespace MailClient
 			if(addressList.Length>0)
 			{
 				// Create the TCP/IP socket.
-				TcpClient tcpClient = new TcpClient(AddressFamily.InterNetwork);
+				TcpClient client = new TcpClient(AddressFamily.InterNetwork);
 				// Reset must precede BeginConnect, or a signal left over from an earlier connect
 				// would end the wait at once.
 				allDone.Reset();
 				
 				// Wait for the callback signal or the timeout
-				tcpClient.BeginConnect(addressList[0], port, new AsyncCallback(ConnectCallBack), tcpClient);
+				client.BeginConnect(addressList[0], port, new AsyncCallback(ConnectCallBack), client);
 				// WaitOne returns false on timeout; the client of a connect that timed out or failed
 				// is closed, so a pending connect cannot complete later.
-				bool isConnected = allDone.WaitOne(timeout, false) && tcpClient.Connected;
+				bool isConnected = allDone.WaitOne(timeout, false) && client.Connected;
 				if(!isConnected)
-					tcpClient.Close();
+					client.Close();
 				return isConnected;
 			}
 			return false;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Drawing;
 using System.Windows.Forms;
-using MailClient;
 
 namespace MailClient
 {
