@@ -54,7 +54,7 @@ namespace MailClient
 			return contentsFilePath;
 		}
 		
-		/// <summary> Appends the body to the file specificed by filePath. </summary>
+		/// <summary> Appends the body to the file specified by filePath. </summary>
 		public void AppendToFile(string filePath)
 		{
 			// Append mode adds the body after what is already in the file, such as written

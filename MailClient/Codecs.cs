@@ -382,7 +382,7 @@ namespace MailClient
             return key;
         }
 
-        // Read Rijndael initializatoon vector from File.
+        // Read Rijndael initialisation vector from File.
         private byte[] ReadInitialisationVector()
         {
             Byte[] key = new Byte[KEY_LENGTH];
@@ -399,7 +399,7 @@ namespace MailClient
         // from file or generate new (when not exist) and store to file.
         public void InitialiseCryptography()
         {
-            // Intialise Rijndael encryption key and initialisation vector
+            // Initialise Rijndael encryption key and initialisation vector
             rijndaelManaged = new RijndaelManaged();
             rijndaelManaged.Padding = PaddingMode.ISO10126;
             Byte[] key;

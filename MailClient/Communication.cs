@@ -449,7 +449,7 @@ namespace MailClient
 		/// <summary> Status listener for sending status messages to. </summary>
 		public CommunicationStatusListener messageListener;
 		
-		/// <summary> Termination criterion for countinuance of communication. </summary>
+		/// <summary> Termination criterion for continuance of communication. </summary>
 		public Regex terminationCriterion;
 		
 		/// <summary> Mail protocol string to be used with status messages. </summary>

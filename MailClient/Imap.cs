@@ -64,7 +64,7 @@ namespace MailClient
 			SendToServer(uid + " STORE " + index + " +FLAGS (\\Deleted)\r\n", standardError);
 		}
 		
-		/// <summary> Downloads a message from the Imap server to the specificied file path.</summary>
+		/// <summary> Downloads a message from the Imap server to the specified file path.</summary>
 		public override void DownloadMessage(string filePath, int index, bool onlyRetrieveHeaders)
 		{
 			// Download one message and save it as filename in current directory

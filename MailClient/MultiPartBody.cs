@@ -58,7 +58,7 @@ namespace MailClient {
 				}
 			}		
 		}
-		#region Parse() funcion	
+		#region Parse() function	
 		/// <summary>
 		/// Splits the stored message at lines starting with "--" plus the boundary; each stretch
 		/// between two such lines becomes a temp file and then a new Email part. Blank lines are

@@ -82,7 +82,7 @@ namespace MailClient
 		}
 		private void PrintWindow_Load( object sender, EventArgs e ) {
 		}
-		#region Public funcions (PrintFile, PrintPreviewFile, ShowPrintDialog, ShowPageSetupDialog )
+		#region Public functions (PrintFile, PrintPreviewFile, ShowPrintDialog, ShowPageSetupDialog )
 		/// <summary>
 		/// Puts the From, To, Subject and Date header lines in bold at the top, then the plain-text
 		/// part in the printer font. All four fields must be present, since ToString is called on
